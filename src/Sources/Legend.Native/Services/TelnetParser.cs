@@ -5,6 +5,7 @@ namespace Legend.Native.Services;
 public sealed class TelnetParser
 {
     public const byte Iac = 255, Will = 251, Wont = 252, Do = 253, Dont = 254, Sb = 250, Se = 240;
+    public const byte Gmcp = 201, NegotiateAboutWindowSize = 31, TerminalType = 24;
     internal const int MaximumSubnegotiationBytes = 1024 * 1024;
     private enum ParseState
     {
