@@ -119,4 +119,17 @@ public sealed class InputTests
         await run;
         Assert.Equal("Stopped", engine.Status);
     }
+
+    [Fact]
+    public void Inspector_finds_hidden_characters_and_where_they_stand()
+    {
+        var inspection = InputCharacterInspector.Inspect("test\u200Bvalue\u00A0");
+        Assert.Equal(2, inspection.Count);
+        Assert.Equal(new InputCharacterIssue(5, "zero-width space (U+200B)", 4, 1), inspection.Issues[0]);
+        Assert.Equal((11, 10), (inspection.Issues[1].Position, inspection.Issues[1].Start));
+
+        Assert.Same(InputCharacterInspection.Empty, InputCharacterInspector.Inspect("say 😀 héllo"));
+        var broken = InputCharacterInspector.Inspect("😀\ud800x\u202E");
+        Assert.Equal([(2, 2, 1), (4, 4, 1)], broken.Issues.Select(issue => (issue.Position, issue.Start, issue.Length)));
+    }
 }

@@ -6,6 +6,18 @@ using System.Text;
 
 namespace Legend.Native.Services;
 
+/// <summary>What a command-bar line means to the timer; a line that is not a timer command goes to the game.</summary>
+internal enum TimerCommandKind
+{
+    NotATimerCommand,
+    NotTimer = NotATimerCommand,
+    None = NotATimerCommand,
+    Help,
+    Error,
+    Stop,
+    Start
+}
+
 internal sealed record TimerRequest(double Seconds, string Name, System.Windows.Media.Color Color, bool Loop);
 
 internal sealed record TimerCommandResult(TimerCommandKind Kind, TimerRequest? Request = null, string Message = "");
