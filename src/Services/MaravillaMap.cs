@@ -21,6 +21,7 @@ internal sealed class MaravillaMapProtocol
     ];
     internal MaravillaAtlas? Atlas { get; set; }
     internal bool Enabled { get; set; }
+    internal string LocationRequest => "MAP TRACK ON";
     private readonly StringBuilder _pending = new();
     private bool _lineStart = true;
     private long _replyExpectedUntil;
