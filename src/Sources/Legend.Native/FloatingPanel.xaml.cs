@@ -11,6 +11,7 @@ namespace Legend.Native;
 
 public partial class FloatingPanel : UserControl
 {
+    public const string Hands = "hands";
     private readonly Canvas _workspace;
     private readonly AppStore _store;
     private readonly string _layoutKey;
