@@ -77,6 +77,10 @@ public sealed class TelnetSession : IAsyncDisposable
     }
     public async Task SendLineAsync(string text, bool rememberForRepeat = false) =>
         await SendCommandsAsync([text], rememberForRepeat);
+    /// <summary>Sends a line the user did not type, so it is not kept for repeat. Echo and read marking are not done here; the line goes out as it is.</summary>
+    public Task<bool> SendLineAsync(string text, string? echo, bool markReadInput) => SendCommandsAsync([text]);
+    /// <summary>Sends one protocol command line that is not remembered for repeat.</summary>
+    public Task<bool> WriteAsync(string command) => SendCommandsAsync([command]);
     public async Task SendGmcpAsync(string module, object? data = null)
     {
         if (!_gmcp) return;
