@@ -49,7 +49,7 @@ public partial class SessionWindow : Window
         try
         {
             Append($"[Solo world] Leaving {scope}…\n", true);
-            var name = _profile.CharacterName?.Trim();
+            var name = _profile.Character?.Trim();
             if (string.IsNullOrWhiteSpace(name) || name.Any(char.IsControl))
                 name = _wargale.Character;
             await _session.SendLineAsync($"go {mode}{(mode == "private" && !string.IsNullOrWhiteSpace(name) ? " " + name : "")}", true);

@@ -84,6 +84,7 @@ public sealed class LegendSettings
     public bool StopScriptsWithEscape { get; set; } = true;
     public bool ResumeLiveOutputOnCommand { get; set; } = true;
     public bool EnableTimerCommand { get; set; } = true;
+    public int CommandEchoDurationMs { get; set; }
     public string RestCommand { get; set; } = "LOOK";
     public int RestIntervalMinutes { get; set; } = 2;
     public string SpecialHighlightColor { get; set; } = "#FFFF00";
