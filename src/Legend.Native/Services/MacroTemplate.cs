@@ -54,7 +54,7 @@ public sealed class MacroTemplate
         return result;
     }
 
-    public MacroResult Expand(IReadOnlyList<string> answers)
+    public MacroResult Expand(params IReadOnlyList<string> answers)
     {
         if (answers.Count != PromptCount) throw new ArgumentException("Answer every macro question first.");
         if (answers.Any(a => a is null || a.Length > 2048 || a.Any(char.IsControl)))

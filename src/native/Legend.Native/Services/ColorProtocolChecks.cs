@@ -51,7 +51,7 @@ internal static class ColorProtocolChecks
 
         if (new GameTextDecoder().Decode([], flush: true) != "") return VerificationFailure.At();
         if (new GameTextDecoder(false).Decode([143], flush: true) != "\uFFFD") return VerificationFailure.At();
-        if (new GameTextDecoder(replacementEnabled: true).Decode([0xe2, 0x81], flush: true) != "\uFFFD") return VerificationFailure.At();
+        if (new GameTextDecoder(winMooColors: true).Decode([0xe2, 0x81], flush: true) != "\uFFFD") return VerificationFailure.At();
 
         var compact = new AnsiParser().Parse(new GameTextDecoder().Decode([141, 153, 65, 160, 66, 161, 67], flush: true));
         if (compact is not [

@@ -5,7 +5,7 @@ internal static class WizardDisplayChecks
     public static bool Run()
     {
         const string plain = "normal \u001B[31mred \u001CGSMa creature\u001CGSN red again\u001B[0m plain \u001CGSKfamiliar\u001CGSL.\r\n";
-        var filter = new WizardTagFilter(promptRestorationEnabled: false);
+        var filter = new WizardTagFilter();
         var parser = new AnsiParser();
         var spans = parser.Parse(filter.Process(plain));
         if (string.Concat(spans.Select(static span => span.Text)) != "normal red a creature red again plain familiar.\r\n")
@@ -19,14 +19,14 @@ internal static class WizardDisplayChecks
         // Exercise all partial-read boundaries inside a single decoded text frame.
         for (var split = 0; split <= plain.Length; split++)
         {
-            var split_filter = new WizardTagFilter(promptRestorationEnabled: false);
+            var split_filter = new WizardTagFilter();
             var split_parser = new AnsiParser();
             var split_spans = split_parser.Parse(split_filter.Process(plain[..split]))
                 .Concat(split_parser.Parse(split_filter.Process(plain[split..]))); // Same parser state, not a separate connection.
             if (!Project(spans).SequenceEqual(Project(split_spans)))
                 return VerificationFailure.At();
         }
-        var single_filter = new WizardTagFilter(promptRestorationEnabled: false);
+        var single_filter = new WizardTagFilter();
         var single_parser = new AnsiParser();
         if (!Project(spans).SequenceEqual(Project(plain.SelectMany(character => single_parser.Parse(single_filter.Process(character.ToString()))))))
             return VerificationFailure.At();
@@ -97,7 +97,7 @@ internal static class WizardDisplayChecks
         using (var logger = new SessionLogger())
         {
             logger.Start(log_path, "Style verification");
-            var log_filter = new WizardTagFilter(promptRestorationEnabled: false);
+            var log_filter = new WizardTagFilter();
             foreach (var character in plain + hand_two)
                 logger.WriteText(log_filter.Process(character.ToString()));
         }

@@ -20,12 +20,12 @@ internal static class WizardRoomSpacingChecks
             var wire = Wire(ending);
             for (var split = 0; split <= wire.Length; split++)
             {
-                var filter = new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false);
+                var filter = new WizardTagFilter(winMoo: true);
                 var text = filter.Process(wire[..split]) + filter.Process(wire[split..]);
                 if (text != Plain)
                     return VerificationFailure.At();
             }
-            var single = new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false);
+            var single = new WizardTagFilter(winMoo: true);
             if (string.Concat(wire.Select(ch => single.Process(ch.ToString()))) != Plain)
                 return VerificationFailure.At();
         }
@@ -34,14 +34,14 @@ internal static class WizardRoomSpacingChecks
         {
             // The marker consumes its own line ending and nothing more; the blank lines that
             // follow it stay as they were.
-            if (new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false).Process($"before\r\n\u001CGS{marker}\r\n\r\n \r\nafter") != "before\r\n\r\n \r\nafter")
+            if (new WizardTagFilter(winMoo: true).Process($"before\r\n\u001CGS{marker}\r\n\r\n \r\nafter") != "before\r\n\r\n \r\nafter")
                 return VerificationFailure.At();
-            if (new WizardTagFilter(roomBlockEndings: false, promptRestorationEnabled: false).Process($"before\u001CGS{marker}\r\nafter") != "before\r\nafter")
+            if (new WizardTagFilter(winMoo: false).Process($"before\u001CGS{marker}\r\nafter") != "before\r\nafter")
                 return VerificationFailure.At();
 
             // A stale room-block marker must not survive a disconnect and erase the first line of
             // the next session or the following banner.
-            var reset = new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false);
+            var reset = new WizardTagFilter(winMoo: true);
             reset.Process($"\u001CGS{marker}\r");
             reset.Reset();
             if (reset.Process("\r\nNew connection\r\n") != "\r\nNew connection\r\n")
@@ -49,9 +49,9 @@ internal static class WizardRoomSpacingChecks
         }
 
         // Only the four room-block markers are special; ordinary repeated blank lines remain untouched.
-        if (new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false).Process("first\r\n\r\n\r\nlast\r\n") != "first\r\n\r\n\r\nlast\r\n")
+        if (new WizardTagFilter(winMoo: true).Process("first\r\n\r\n\r\nlast\r\n") != "first\r\n\r\n\r\nlast\r\n")
             return VerificationFailure.At();
-        if (new WizardTagFilter(roomBlockEndings: true, promptRestorationEnabled: false).Process("\u001CGSo\r\n\u001CGSp\r\n\u001CGSH\r\n\u001CGSI\r\nVisible") != "Visible")
+        if (new WizardTagFilter(winMoo: true).Process("\u001CGSo\r\n\u001CGSp\r\n\u001CGSH\r\n\u001CGSI\r\nVisible") != "Visible")
             return VerificationFailure.At();
         return CheckOutputAndLog();
     }
@@ -64,9 +64,9 @@ internal static class WizardRoomSpacingChecks
         window.Show();
         try
         {
-            var decoder = new GameTextDecoder(decodeEscapedUnicode: true);
+            var decoder = new GameTextDecoder(winMooColors: true);
             foreach (var one_byte_packet in System.Text.Encoding.ASCII.GetBytes(Wire("\r\n")))
-                window.ReceiveGameText(decoder.Decode([one_byte_packet], isFinal: false));
+                window.ReceiveGameText(decoder.Decode([one_byte_packet], flush: false));
 
             var output = (System.Windows.Controls.RichTextBox)window.FindName("Output");
             var displayed = string.Join("\r\n", output.Document.Blocks.OfType<Paragraph>()
