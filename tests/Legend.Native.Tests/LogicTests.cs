@@ -107,48 +107,36 @@ public sealed class LogicTests
         Assert.Equal("[PBR Channel 2] After reconnect.\n", copies.ToString());
     }
 
-    private static async Task<(TelnetSession Session, TcpClient Server, StreamReader Reader)> Connect(TcpListener listener)
+    private static async Task OverLoopback(Func<TelnetSession, StreamReader, Task> body)
     {
-        var session = new TelnetSession();
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        await using var session = new TelnetSession();
         var accept = listener.AcceptTcpClientAsync();
         await session.ConnectAsync("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
-        var server = await accept;
-        return (session, server, new StreamReader(server.GetStream(), Encoding.UTF8));
+        using var server = await accept;
+        await body(session, new StreamReader(server.GetStream(), Encoding.UTF8));
     }
 
     [Fact]
-    public async Task Hidden_read_command_goes_out_as_one_line_and_is_not_kept_for_repeat()
+    public Task Hidden_read_command_goes_out_as_one_line_and_is_not_kept_for_repeat() => OverLoopback(async (session, reader) =>
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var (session, server, reader) = await Connect(listener);
-        await using (session)
-        using (server)
-        {
-            await session.SendLineAsync("look", true);
-            Assert.True(await session.SendLineAsync("fieldbook", "", markReadInput: true));
+        await session.SendLineAsync("look", true);
+        Assert.True(await session.SendLineAsync("fieldbook", "", markReadInput: true));
 
-            Assert.Equal("look", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal("fieldbook", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal("look", session.LastTypedCommand);
-        }
-    }
+        Assert.Equal("look", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("fieldbook", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("look", session.LastTypedCommand);
+    });
 
     [Fact]
-    public async Task Map_location_request_is_written_while_connected_and_reports_a_closed_session()
+    public Task Map_location_request_is_written_while_connected_and_reports_a_closed_session() => OverLoopback(async (session, reader) =>
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var (session, server, reader) = await Connect(listener);
-        await using (session)
-        using (server)
-        {
-            Assert.True(await session.WriteAsync("MAP"));
-            Assert.Equal("MAP", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Null(session.LastTypedCommand);
+        Assert.True(await session.WriteAsync("MAP"));
+        Assert.Equal("MAP", await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Null(session.LastTypedCommand);
 
-            await session.DisconnectAsync();
-            Assert.False(await session.WriteAsync("MAP"));
-        }
-    }
+        await session.DisconnectAsync();
+        Assert.False(await session.WriteAsync("MAP"));
+    });
 }
