@@ -160,6 +160,7 @@ public static class ThemeService
     {
         "medium" => Windows.FontWeights.Medium,
         "semibold" => Windows.FontWeights.SemiBold,
+        "bold" => Windows.FontWeights.Bold,
         _ => Windows.FontWeights.Normal,
     };
 
