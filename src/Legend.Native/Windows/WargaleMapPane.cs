@@ -413,7 +413,7 @@ internal sealed class WargaleMapPane : UserControl
         protected override void OnKeyDown(KeyEventArgs e)
         {
             var selection = _selection ?? (_state.MapX, _state.MapY);
-            var next = e.Key switch
+            (int X, int Y) next = e.Key switch
             {
                 Key.Left => (selection.X - 1, selection.Y),
                 Key.Right => (selection.X + 1, selection.Y),

@@ -225,7 +225,7 @@ internal sealed class WargaleJournalPane : UserControl
                   ? $"\nRecovery available in {state.RecoveryWait} seconds."
                   : state.Conditions.Contains("incapacitated") ? "\nYou may RECOVER or REVIVE. HELP RECOVERY explains the choices." : "") +
               (state.Slowness > 0 ? $"\nRevival sickness: {state.Slowness} active seconds." : "") +
-              $"\n\nFirst camp · {state.Milestones.Count(s => s.Done)}/{state.Milestones.Count}\n{string.Join("\n", state.Milestones.Select(s => (s.Done ? "✓ " : "○ ") + s.Text))}\n\nDirection: {state.Focus}\nUse Next step for contextual guidance.\n\nPlace notes\n{(state.Notes.Length == 0 ? "Use NOTE text to record something about this place." : string.Join("\n", state.Notes))}"
+              $"\n\nFirst camp · {state.Milestones.Count(s => s.Cleared)}/{state.Milestones.Count}\n{string.Join("\n", state.Milestones.Select(s => (s.Cleared ? "✓ " : "○ ") + s.Name))}\n\nDirection: {state.Focus}\nUse Next step for contextual guidance.\n\nPlace notes\n{(state.Notes.Length == 0 ? "Use NOTE text to record something about this place." : string.Join("\n", state.Notes))}"
             : "Your field journal appears after entering Wargale.";
         if (text == _rendered) return;
         _rendered = text;
