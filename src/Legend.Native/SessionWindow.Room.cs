@@ -26,7 +26,7 @@ public partial class SessionWindow
             var border = new System.Windows.Controls.Border { Child = body };
             border.SetResourceReference(System.Windows.Controls.Border.BackgroundProperty, "TerminalSurface");
             AddControl("room", "Room", border, new Size(240, 140));
-            _roomOutput.ContextMenu = _floating["room"].BuildMenu();
+            _roomOutput.ContextMenu = _floating["room"].BuildMenu(true);
             ApplyRoomAppearance();
             RefreshRoom();
         }

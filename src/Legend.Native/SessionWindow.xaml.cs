@@ -125,7 +125,7 @@ public partial class SessionWindow : Window
         }
         else
         {
-            if (_mapProtocol.Atlas is null) _ = LoadMapsAsync();
+            if (_mapProtocol.Atlas is null) _ = LoadMapsAsync(false);
             if (!_session.IsConnected) _mapPane?.SetNotice("Connect and log in to Maravilla to show your map.");
             else if (!_mapRoomReady) _mapPane?.SetNotice("Your map appears after you enter the game. Already logged in? Choose Start tracking.");
         }
@@ -152,25 +152,6 @@ public partial class SessionWindow : Window
             _mapPane?.SetNotice("Requesting your location from Maravilla…");
         }
         UpdateMapAvailability();
-    }
-
-    private async Task LoadMapsAsync(bool refresh = false)
-    {
-        var connectionVersion = _mapConnectionVersion;
-        var cancellation = _mapLoadCancellation = new CancellationTokenSource();
-        try
-        {
-            var atlas = refresh
-                ? await MaravillaMapProtocol.RefreshAsync(cancellation.Token).ConfigureAwait(true)
-                : await MaravillaMapProtocol.LoadAsync(cancellation.Token).ConfigureAwait(true);
-            if (_sessionClosing || connectionVersion != _mapConnectionVersion) return;
-            _mapProtocol.Atlas = atlas;
-            _mapPane?.SetAtlas(atlas);
-            if (refresh) _mapPane?.SetNotice(null);
-            UpdateMapAvailability();
-        }
-        catch (OperationCanceledException) { }
-        catch (Exception ex) { if (!_sessionClosing) _mapPane?.SetNotice(ex.Message); }
     }
 
     private Task SyncMapTrackingAsync() => _mapSyncTask is { IsCompleted: false } ? _mapSyncTask : _mapSyncTask = SyncMapTrackingCoreAsync();

@@ -77,4 +77,7 @@ public partial class SessionWindow
         foreach (var field in typeof(SessionWindow).GetFields(BindingFlags.Instance | BindingFlags.NonPublic))
             if (field.IsAssembly && field.GetValue(this) is { } element) RegisterName(field.Name, element);
     }
+
+    /// <summary>A read command waiting to be sent unseen in place of a journal button's own; nothing queues one, so the button's command is sent.</summary>
+    private string? NextReadCommandHidden() => null;
 }

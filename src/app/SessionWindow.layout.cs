@@ -12,7 +12,7 @@ public partial class SessionWindow
         "output", "command", "roundtime", "hands", "compass", "statuses",
         "room", "vitals", "gmcp", "hand-details", "map", "pbr",
         "wargale-journal", "wargale-conversations", "wargale-chat",
-        "wargale-resources", "wargale-storage", "wargale-weather", "wargale-worlds",
+        "wargale-resources", "wargale-storage", "wargale-weather", "wargale-worlds", "timer",
     };
 
     public void InitializeComponent()
@@ -235,7 +235,18 @@ public partial class SessionWindow
         ControlStaging.Children.Add(TerminalFrame);
         ControlStaging.Children.Add(CommandFrame);
 
-        GmcpList = new ListBox { BorderThickness = new Thickness(0) };
+        var gmcpModule = new FrameworkElementFactory(typeof(TextBlock));
+        gmcpModule.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Services.GmcpDisplayEntry.Module)));
+        gmcpModule.SetValue(TextBlock.FontWeightProperty, FontWeights.SemiBold);
+        var gmcpPayload = new FrameworkElementFactory(typeof(TextBlock));
+        gmcpPayload.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Services.GmcpDisplayEntry.Payload)));
+        gmcpPayload.SetValue(TextBlock.TextWrappingProperty, TextWrapping.Wrap);
+        gmcpPayload.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        var gmcpEntry = new FrameworkElementFactory(typeof(StackPanel));
+        gmcpEntry.AppendChild(gmcpModule);
+        gmcpEntry.AppendChild(gmcpPayload);
+        GmcpList = new ListBox { BorderThickness = new Thickness(0), ItemTemplate = new DataTemplate { VisualTree = gmcpEntry } };
+        ScrollViewer.SetHorizontalScrollBarVisibility(GmcpList, ScrollBarVisibility.Disabled);
         WorldName = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 8) };
         var worldPanel = new StackPanel { Margin = new Thickness(8) };
         worldPanel.Children.Add(WorldName);
@@ -263,6 +274,7 @@ public partial class SessionWindow
         SessionRoot.Children.Add(DisconnectedNotice);
         SessionRoot.Children.Add(main);
         Content = SessionRoot;
+        RegisterElementNames();
     }
 
     private static MenuItem LayoutMenu(string header, params object[] items)

@@ -275,7 +275,7 @@ public partial class SessionWindow : Window
 		});
 	}
 
-	internal bool CanRestoreCommandFocus(DependencyObject? focused, bool active, bool menuOpen, bool keyboardNavigation) =>
+	internal bool CanRestoreCommandFocus(DependencyObject? focused, bool active, bool menuOpen = false, bool keyboardNavigation = false) =>
 		_store.Settings.AutoFocusCommand && active && IsEnabled && !_sessionClosing
 			&& !menuOpen && !keyboardNavigation && Mouse.Captured is null
 			&& CommandBox.IsVisible && CommandBox.IsEnabled && Output.Selection.IsEmpty

@@ -395,7 +395,7 @@ public partial class SessionWindow : Window
         }
     }
 
-    void AppendSpan(AnsiSpan span, bool echo)
+    void AppendSpan(AnsiSpan span, bool echo = false)
     {
         var lines = span.Text.Replace("\r", "").Split('\n');
         for (var i = 0; i < lines.Length; i++)

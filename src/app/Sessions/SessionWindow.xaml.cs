@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using Legend.Native.Controls;
 using Legend.Native.Models;
 using Legend.Native.Services;
 

@@ -75,7 +75,7 @@ public partial class SessionWindow : Window
         DisconnectedNoticeText.Text = "You are no longer connected to the game.";
         DisconnectedNotice.Visibility = Visibility.Visible;
         SetStatus(StateText, "Disconnected", "Danger");
-        Append((_atLineStart ? "" : "\n") + "[Legend] Disconnected from the game.\n", scroll: true);
+        Append((_atLineStart ? "" : "\n") + "[Legend] Disconnected from the game.\n", true);
         if (_store.Settings.CloseWindowOnDisconnect)
             QueueDisconnectClose(version);
     }
