@@ -120,11 +120,11 @@ public partial class App : System.Windows.Application
                 if (e.Args.Contains("--verify-icons") ||
                     Environment.GetEnvironmentVariable("LEGEND_VERIFY_ICONS_ONLY") == "1")
                 {
-                    var iconChecks = WindowIconChecks.Run(windows);
+                    var iconsOnly = WindowIconChecks.Run(windows);
                     var iconOutput = Path.Combine(Environment.CurrentDirectory, "native-window-smoke.txt");
                     File.WriteAllText(iconOutput,
-                        $"passed={iconChecks}; scope=Icons; windows={windows.Count}; windowIcons={iconChecks}; fullRegressionCompleted=False");
-                    Shutdown(iconChecks ? 0 : 1);
+                        $"passed={iconsOnly}; scope=Icons; windows={windows.Count}; windowIcons={iconsOnly}; fullRegressionCompleted=False");
+                    Shutdown(iconsOnly ? 0 : 1);
                     return;
                 }
                 var resizable = windows.All(w =>

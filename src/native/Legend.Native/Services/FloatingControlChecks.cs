@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Documents;
 using Legend.Native.Models;
-using Legend.Native.Views;
 namespace Legend.Native.Services;
 
 internal static class FloatingControlChecks

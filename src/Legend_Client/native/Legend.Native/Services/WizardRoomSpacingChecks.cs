@@ -1,5 +1,4 @@
 using System.Windows;
-using Legend.Native.Controls;
 using Legend.Native.Models;
 using System.Windows.Documents;
 
