@@ -71,7 +71,7 @@ internal static class AppearanceTextColorChecks
                 ColorFor("a test npc") != Colors.Yellow ||
                 ColorFor("Explicit bright white") != Colors.White)
                 return VerificationFailure.At();
-            if (JsonSerializer.Serialize(store.Settings) != snapshot || TextChoice() != "Automatic (recommended)")
+            if (JsonSerializer.Serialize(store.Settings) != snapshot || TextChoice() != "Automatic")
                 return VerificationFailure.At();
 
             // A live preview should show the user the corrected
@@ -111,22 +111,22 @@ internal static class AppearanceTextColorChecks
                 Opacity = 0
             };
             dialog.Show();
-            if (TextChoice() != "Automatic (recommended)" ||
+            if (TextChoice() != "Automatic" ||
                 ((TextBox)dialog.FindName("TerminalBackgroundBox")).Text != "#FF000000")
                 return VerificationFailure.At();
 
             // Manual choices fill in the color box and preview immediately.
             var manualChoice = (ComboBox)dialog.FindName("TerminalTextChoice");
             manualChoice.SelectedIndex = 1;
-            if (((TextBox)dialog.FindName("TerminalTextBox")).Text != "#C0C0C0" ||
-                ColorFor("You also see a wooden block, ") != Color.FromRgb(192, 192, 192))
+            if (((TextBox)dialog.FindName("TerminalTextBox")).Text != "#FFFFFF" ||
+                ColorFor("You also see a wooden block, ") != Colors.White)
                 return VerificationFailure.At();
             manualChoice.SelectedIndex = 2;
-            if (ColorFor("You also see a wooden block, ") != Colors.White)
+            if (ColorFor("You also see a wooden block, ") != Color.FromRgb(237, 237, 237))
                 return VerificationFailure.At();
 
             var blackPreset = (Button)dialog.FindName("HighContrastPresetButton");
-            if (!blackPreset.Content.ToString()!.Contains("white on black")) return VerificationFailure.At();
+            if (!blackPreset.Content.ToString()!.Contains("High contrast")) return VerificationFailure.At();
             blackPreset.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             if (TextChoice() != "White") return VerificationFailure.At();
 
@@ -135,9 +135,9 @@ internal static class AppearanceTextColorChecks
                      {
                          ("white", "White"),
                          ("#FFFFFFFF", "White"),
-                         ("#C0C0C0", "Light gray"),
-                         ("#ABCDEF", "Custom color…"),
-                         ("", "Automatic (recommended)")
+                         ("#EDEDED", "Soft white"),
+                         ("#ABCDEF", "Custom…"),
+                         ("", "Automatic")
                      })
             {
                 store.Settings.TerminalTextColor = value;
