@@ -147,7 +147,7 @@ public partial class SessionWindow
         noticeDock.Children.Add(reconnect);
         noticeDock.Children.Add(DisconnectedNoticeText);
         DisconnectedNotice = new Border { Padding = new Thickness(10, 6, 10, 6), Child = noticeDock, Visibility = Visibility.Collapsed };
-        DockPanel.SetDock(DisconnectedNotice, Dock.Top);
+        DockPanel.SetDock(DisconnectedNotice, Dock.Bottom);
 
         SideColumn = new ColumnDefinition { Width = new GridLength(290) };
         var main = new Grid();

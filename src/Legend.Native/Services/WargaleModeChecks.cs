@@ -46,7 +46,7 @@ internal static class WargaleModeChecks
     {
         string Page(int page, bool complete, object[] cells) =>
             Packet(new { schema = 1, character = "#21", world = "#22", page, complete, cells, pois = Array.Empty<object>() });
-        foreach (var host in new[] { "wg.galtaren.games", "WARGALE.GALTAREN.GAMES", "wg.galtaren.games." })
+        foreach (var host in new[] { "wg.rpgn.games", "WARGALE.RPGN.GAMES", "wg.rpgn.games." })
         {
             if (!new ConnectionProfile { Host = host }.UsesWargaleMode)
             {
@@ -54,7 +54,7 @@ internal static class WargaleModeChecks
             }
         }
 
-        foreach (var host in new[] { "notwg.galtaren.games", "wg.galtaren.games.evil.test", "mo.galtaren.games" })
+        foreach (var host in new[] { "notwg.rpgn.games", "wg.rpgn.games.evil.test", "mo.rpgn.games" })
         {
             if (new ConnectionProfile { Host = host }.UsesWargaleMode)
             {
@@ -257,7 +257,7 @@ internal static class WargaleModeChecks
             manager.Show();
             await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
             ((Button)manager.FindName("WargalePresetButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            if (((TextBox)manager.FindName("HostBox")).Text != "wg.galtaren.games" ||
+            if (((TextBox)manager.FindName("HostBox")).Text != "wg.rpgn.games" ||
                 ((TextBox)manager.FindName("PortBox")).Text != "7786" ||
                 store.Profiles.Count != 1 ||
                 JsonSerializer.Serialize(saved) != snapshot)
@@ -285,8 +285,7 @@ internal static class WargaleModeChecks
                 return VerificationFailure.At();
             }
             var mapMenu = (MenuItem)game.FindName("WargaleMapMenu");
-            if (mapMenu.Parent is not MenuItem wargaleViews ||
-                wargaleViews.Parent != wargaleMenu ||
+            if (mapMenu.Parent != wargaleMenu ||
                 ((MenuItem)game.FindName("PbrMenuItem")).Parent != maravillaMenu)
             {
                 return VerificationFailure.At();

@@ -21,13 +21,13 @@ internal static class WizardConnectionChecks
         if (!WizardAcknowledgmentChecks.Run() || !ProtocolBoundsChecks.Run() || !VitalsChecks.Run() || !await TelnetNegotiationChecks.Run() || !await CommandSendingChecks.Run() || !await WinMooHighlightChecks.Run() || !await ColorProtocolChecks.Run() || !await OutputReadingChecks.Run() || !await RoomChecks.Run() || !await ReadingThemeChecks.Run()) return false;
         // A consent request belongs only to the exact bridge hierarchy. Sibling and suffix-lookalike
         // hostnames from the default bank cannot be used to inject the wizard switch.
-        if (!new ConnectionProfile { Host = "evlenex.com" }.RequestsWizardUpdates
-            || !new ConnectionProfile { Host = "Evlenex.GALTAREN.GAMES" }.RequestsWizardUpdates
-            || new ConnectionProfile { Host = "galtaren.games.example.com" }.RequestsWizardUpdates
-            || new ConnectionProfile { Host = "not-galtaren.games" }.RequestsWizardUpdates
-            || new ConnectionProfile { Host = "play.galtaren.games", WizardMode = "off" }.RequestsWizardUpdates
-            || new ConnectionProfile { Host = "not-evlenex.com" }.RequestsWizardUpdates
-            || new ConnectionProfile { Host = "evlenex.com", WizardMode = "off" }.RequestsWizardUpdates)
+        if (!new ConnectionProfile { Host = "haelrahv.com" }.RequestsWizardUpdates
+            || !new ConnectionProfile { Host = "Haelrahv.RPGN.GAMES" }.RequestsWizardUpdates
+            || new ConnectionProfile { Host = "rpgn.games.example.com" }.RequestsWizardUpdates
+            || new ConnectionProfile { Host = "not-rpgn.games" }.RequestsWizardUpdates
+            || new ConnectionProfile { Host = "play.rpgn.games", WizardMode = "off" }.RequestsWizardUpdates
+            || new ConnectionProfile { Host = "not-haelrahv.com" }.RequestsWizardUpdates
+            || new ConnectionProfile { Host = "haelrahv.com", WizardMode = "off" }.RequestsWizardUpdates)
             return false;
 
         // Hand frames and the other control frames are consumed by the filter and never displayed.
