@@ -151,8 +151,8 @@ internal static class WargaleFieldChecks
             waypoints = new[] { new { x = 0, y = 0, kind = "Home" } },
             features = new[]
             {
-                new { x = -2, y = 0, claim = false, ownedVehicle = true, playerShop = false },
-                new { x = 2, y = -1, claim = false, ownedVehicle = false, playerShop = true }
+                new { x = -2, y = 0, owned_claim = false, owned_vehicle = true, player_shop = false },
+                new { x = 2, y = -1, owned_claim = false, owned_vehicle = false, player_shop = true }
             }
         }));
         return state;
@@ -340,9 +340,9 @@ internal static class WargaleFieldChecks
         var retained = state.Features;
         foreach (string feature in new[]
         {
-            Json(new { x = 3, y = 0, claim = false, ownedVehicle = false, playerShop = "yes" }),
-            Json(new { x = 3, y = 0, claim = false, ownedVehicle = false, playerShop = false }),
-            Json(new { x = 1000001, y = 0, claim = false, ownedVehicle = false, playerShop = true })
+            Json(new { x = 3, y = 0, owned_claim = false, owned_vehicle = false, player_shop = "yes" }),
+            Json(new { x = 3, y = 0, owned_claim = false, owned_vehicle = false, player_shop = false }),
+            Json(new { x = 1000001, y = 0, owned_claim = false, owned_vehicle = false, player_shop = true })
         })
         {
             string unsafeBatch = "{\"schema\":1,\"character\":\"#21\",\"world\":\"#22\",\"page\":0," +
@@ -426,9 +426,9 @@ internal static class WargaleFieldChecks
             waypoints = Array.Empty<object>(),
             features = new[]
             {
-                new { x = 1, y = 0, claim = true, ownedVehicle = false, playerShop = false },
-                new { x = 2, y = 0, claim = false, ownedVehicle = false, playerShop = true },
-                new { x = -1, y = 0, claim = false, ownedVehicle = true, playerShop = false }
+                new { x = 1, y = 0, owned_claim = true, owned_vehicle = false, player_shop = false },
+                new { x = 2, y = 0, owned_claim = false, owned_vehicle = false, player_shop = true },
+                new { x = -1, y = 0, owned_claim = false, owned_vehicle = true, player_shop = false }
             }
         }));
         var terrainCases = new[]
@@ -459,9 +459,9 @@ internal static class WargaleFieldChecks
             waypoints = Array.Empty<object>(),
             features = new[]
             {
-                new { x = 1, y = 0, claim = true, ownedVehicle = false, playerShop = false },
-                new { x = 2, y = 0, claim = false, ownedVehicle = false, playerShop = true },
-                new { x = -1, y = 0, claim = false, ownedVehicle = true, playerShop = false }
+                new { x = 1, y = 0, owned_claim = true, owned_vehicle = false, player_shop = false },
+                new { x = 2, y = 0, owned_claim = false, owned_vehicle = false, player_shop = true },
+                new { x = -1, y = 0, owned_claim = false, owned_vehicle = true, player_shop = false }
             }
         }));
         var pane = new WargaleMapPane(state);
@@ -788,9 +788,9 @@ internal static class WargaleFieldChecks
         {
             x,
             y = 0,
-            claim,
-            ownedVehicle = vehicle,
-            playerShop = shop
+            owned_claim = claim,
+            owned_vehicle = vehicle,
+            player_shop = shop
         };
 
     internal static void Measure(FrameworkElement element, double width, double height)
