@@ -177,7 +177,7 @@ public partial class SessionWindow
 
         Output = new RichTextBox { IsReadOnly = true, BorderThickness = new Thickness(0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Output.SetResourceReference(BackgroundProperty, "Ink");
-        Output.SetResourceReference(ForegroundProperty, "Text");
+        Output.SetResourceReference(ForegroundProperty, "TerminalText");
         Output.SizeChanged += Output_SizeChanged;
         Grid.SetRow(Output, 1);
 

@@ -23,7 +23,7 @@ internal static class ColorProtocolChecks
         for (var n = 1; n <= 15; n++) payload.AddRange(new byte[] { (byte)(128 + n), (byte)'F', 160, (byte)(144 + n), (byte)'B', 161, (byte)'|' });
         payload.AddRange(Encoding.UTF8.GetBytes(" café ¡ Ελληνικά 中文 🐉 \u0081\u0091\u00a0\r\n"));
         var wire = payload.ToArray();
-        var decoder = new GameTextDecoder();
+        var decoder = new GameTextDecoder(true);
         var parser = new AnsiParser();
         var spans = parser.Parse(decoder.Decode(wire, flush: true));
         var foregrounds = spans.Where(span => span.Text == "F").ToArray();
@@ -36,13 +36,13 @@ internal static class ColorProtocolChecks
         if (spans.Any(span => span.Text.Contains('\uFFFD') || span.Text.Contains('\u001B'))) return VerificationFailure.At();
         for (var split = 0; split <= wire.Length; split++)
         {
-            var splitDecoder = new GameTextDecoder();
+            var splitDecoder = new GameTextDecoder(true);
             var splitParser = new AnsiParser();
             var splitResult = splitParser.Parse(splitDecoder.Decode(wire.AsSpan(0, split)))
                 .Concat(splitParser.Parse(splitDecoder.Decode(wire.AsSpan(split), flush: true)));
             if (!Same(splitResult).SequenceEqual(Same(spans))) return VerificationFailure.At();
         }
-        var singleDecoder = new GameTextDecoder();
+        var singleDecoder = new GameTextDecoder(true);
         var singleParser = new AnsiParser();
         var byteResult = wire
             .SelectMany(value => singleParser.Parse(singleDecoder.Decode([value])))
@@ -53,7 +53,7 @@ internal static class ColorProtocolChecks
         if (new GameTextDecoder(false).Decode([143], flush: true) != "\uFFFD") return VerificationFailure.At();
         if (new GameTextDecoder(winMooColors: true).Decode([0xe2, 0x81], flush: true) != "\uFFFD") return VerificationFailure.At();
 
-        var compact = new AnsiParser().Parse(new GameTextDecoder().Decode([141, 153, 65, 160, 66, 161, 67], flush: true));
+        var compact = new AnsiParser().Parse(new GameTextDecoder(true).Decode([141, 153, 65, 160, 66, 161, 67], flush: true));
         if (compact is not [
             { Foreground: "#FF00FF", Background: "#0000FF" }, { Foreground: null, Background: "#0000FF" },
             { Foreground: null, Background: null }, ..])
@@ -90,7 +90,7 @@ internal static class ColorProtocolChecks
             .SequenceEqual(["#C0C0C0", "#FFFFFF", "#C0C0C0", "#FFFFFF", null]))
             return VerificationFailure.At();
 
-        var decoded = new GameTextDecoder().Decode(wire, flush: true);
+        var decoded = new GameTextDecoder(true).Decode(wire, flush: true);
         var logPath = Path.Combine(Environment.CurrentDirectory, "dist", $"colors-log-{Guid.NewGuid():N}.txt");
         using (var logger = new SessionLogger())
         {

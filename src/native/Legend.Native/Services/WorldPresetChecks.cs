@@ -60,7 +60,7 @@ internal static class WorldPresetChecks
 
             var group = (WpfControl.Expander)manager.FindName("RpgnGamesExpander");
             var groupBody = (WpfControl.StackPanel)((WpfControl.ScrollViewer)group.Content).Content;
-            if (group.Header?.ToString() != "RPGN Games" || !group.IsExpanded ||
+            if (group.Header?.ToString() != "RPGN GAMES" || !group.IsExpanded ||
                 !groupBody.Children.Contains((WpfControl.Button)manager.FindName("MaravillaPresetButton")) ||
                 !groupBody.Children.Contains((WpfControl.Button)manager.FindName("WargalePresetButton")))
                 return VerificationFailure.At();
