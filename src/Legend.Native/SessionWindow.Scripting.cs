@@ -49,14 +49,14 @@ public partial class SessionWindow
         _store.Settings.EnableTimerCommand = true;
         try
         {
-            await SendScriptCommandAsync("timer set repeat 5");
+            await SendScriptCommandAsync("/TIMER 5 \"\" \"\" loop");
             for (int i = 0; i < 20 && !HasActiveTimer; i++) await Task.Delay(50);
             Debug.Assert(HasActiveTimer && _customTimerRequest is { Loop: true, Seconds: 5 });
             await Task.Delay(450);
             Debug.Assert(_customTimerRequest is { Loop: true, Seconds: 5 });
-            await SendScriptCommandAsync("#end_timer");
+            await SendScriptCommandAsync("/TIMER STOP");
             Debug.Assert(!HasActiveTimer);
-            await SendScriptCommandAsync("#timer 1 Repeat test");
+            await SendScriptCommandAsync("/TIMER 1 \"Repeat test\"");
             Debug.Assert(HasActiveTimer && _customTimerRequest is { Loop: false, Seconds: 1 } && _customTimerRequest.Name == "Repeat test");
             StopCustomTimer();
             return true;
