@@ -176,7 +176,7 @@ public partial class SessionWindow
         FindBar.SetResourceReference(Border.BackgroundProperty, "Charcoal");
 
         Output = new RichTextBox { IsReadOnly = true, BorderThickness = new Thickness(0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-        Output.SetResourceReference(BackgroundProperty, "Ink");
+        Output.SetResourceReference(BackgroundProperty, "TerminalSurface");
         Output.SetResourceReference(ForegroundProperty, "TerminalText");
         Output.SizeChanged += Output_SizeChanged;
         Grid.SetRow(Output, 1);
