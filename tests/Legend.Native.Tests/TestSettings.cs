@@ -8,9 +8,7 @@ internal static class TestSettings
     [ModuleInitializer]
     internal static void UseTemporaryAppData()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "legend-tests-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TemporaryFolder());
         Environment.SetEnvironmentVariable("LEGEND_VERIFY", null);
     }
 
