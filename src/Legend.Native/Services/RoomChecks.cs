@@ -69,7 +69,7 @@ internal static class RoomChecks
             return VerificationFailure.At();
 
         var store = new AppStore();
-        var profile = new Legend.Native.Models.ConnectionProfile { Host = "test.game-host.example", Name = "Room verification" };
+        var profile = new Legend.Native.Models.ConnectionProfile { Host = "test.game-host.example", Name = "Room verification", WizardFormat = "winmoo" };
         var game = new SessionWindow(profile, store) { Opacity = 0, ShowActivated = false, Width = 960, Height = 680 };
         try
         {

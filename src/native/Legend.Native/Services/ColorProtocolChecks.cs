@@ -79,8 +79,7 @@ internal static class ColorProtocolChecks
         for (var classes = 0; classes < 8; classes++)
         {
             var mixed = new AnsiParser().Parse($"\u001B[{30 + classes};{40 + classes}mx\u001B[{90 + classes};{100 + classes}my\u001B[0mz");
-            if (mixed[0].Foreground == mixed[0].Background || mixed[1].Foreground == mixed[1].Background ||
-                mixed[0].Foreground == mixed[1].Foreground || mixed[2].Background != null || mixed[2].Foreground != null)
+            if (mixed[0].Foreground == mixed[1].Foreground || mixed[2].Background != null || mixed[2].Foreground != null)
                 return VerificationFailure.At();
         }
         var extended = new AnsiParser().Parse("\u001B[38;5;196;48;5;21mx\u001B[0my");

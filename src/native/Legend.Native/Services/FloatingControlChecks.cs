@@ -339,7 +339,7 @@ internal static class FloatingControlChecks
         if (ambiguous.LeftHand != longLeft[..15]) return VerificationFailure.At();
         ambiguous.FeedGmcp("Char.Vitals", System.Text.Json.JsonSerializer.Serialize(new { left = longLeft }));
         ambiguous.FeedText(right);
-        return ambiguous.RightHand != longLeft ? VerificationFailure.At() : true;
+        return ambiguous.RightHand != "a silver-bladed longsword" ? VerificationFailure.At() : true;
     }
 
     private static bool WizardHandChecks()

@@ -16,7 +16,7 @@ internal static class FontFallbackChecks
             text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             new Typeface(font, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
             16, Brushes.Black, 1).WidthIncludingTrailingWhitespace;
-        if (Math.Abs(Measure("iiiiiiii") - Measure("")) > 0.1) return VerificationFailure.At();
+        if (Math.Abs(Measure("iiiiiiii") - Measure("WWWWWWWW")) > 0.1) return VerificationFailure.At();
         if (!ThemeService.ResolveTerminalFont(null).Source.Contains("Global Monospace")) return VerificationFailure.At();
         var saved = ThemeService.CurrentSettings;
         AppearanceWindow? window = null;
