@@ -446,7 +446,8 @@ public partial class SessionWindow : Window
         var query = FindTextBox.Text;
         if (query.Length == 0) { FindStatusText.Text = "Type a word or phrase to find."; return false; }
         var search = new OutputTextSearch(Output.Document);
-        var matches = search.Matches(query, FindMatchCase.IsChecked == true);
+        var matchCase = FindMatchCase.IsChecked == true;
+        var matches = search.Matches(query, matchCase);
         if (matches.Count == 0) { FindStatusText.Text = "No matches in the current output."; _lastSearchStart = -1; return false; }
 
         var index = previous
@@ -464,7 +465,8 @@ public partial class SessionWindow : Window
         // if it did not, scroll its character rectangle into view.
         Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, () =>
         {
-            if (_sessionClosing || selectedStart != _lastSearchStart || Output.Selection.Text != query) return;
+            if (_sessionClosing || selectedStart != _lastSearchStart ||
+                !string.Equals(Output.Selection.Text, query, matchCase ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase)) return;
             Output.UpdateLayout();
             var rectangle = Output.Selection.Start.GetCharacterRect(LogicalDirection.Forward);
             if (!rectangle.IsEmpty && (rectangle.Top < 0 || rectangle.Bottom > Output.ActualHeight))

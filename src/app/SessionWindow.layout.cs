@@ -175,7 +175,7 @@ public partial class SessionWindow
         FindBar = new Border { Padding = new Thickness(6), Child = findPanel, Visibility = Visibility.Collapsed };
         FindBar.SetResourceReference(Border.BackgroundProperty, "Charcoal");
 
-        Output = new RichTextBox { IsReadOnly = true, BorderThickness = new Thickness(0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Output = new RichTextBox { IsReadOnly = true, IsInactiveSelectionHighlightEnabled = true, BorderThickness = new Thickness(0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         Output.SetResourceReference(BackgroundProperty, "TerminalSurface");
         Output.SetResourceReference(ForegroundProperty, "TerminalText");
         Output.SizeChanged += Output_SizeChanged;

@@ -14,6 +14,7 @@ public sealed class StoreTests
         store.Profiles.Add(profile);
         store.HistoryFor(profile.Id).Add("look");
         store.Settings.RestCommand = "SIT";
+        store.ScriptVariables["Target"] = "orc";
         store.SavedLayouts["Reading"] = new SavedLayout { Window = new WindowLayout(), Panels = new() { ["output"] = new SavedPanel { Width = 300 } } };
         store.Save();
 
@@ -23,7 +24,8 @@ public sealed class StoreTests
         Assert.Equal("example.test", loaded.Profiles.Single().Host);
         Assert.Equal(["look"], loaded.HistoryFor(profile.Id));
         Assert.Equal("SIT", loaded.Settings.RestCommand);
-        Assert.Equal(300, loaded.SavedLayouts["Reading"].Panels!["output"].Width);
+        Assert.Equal(300, loaded.SavedLayouts["reading"].Panels!["output"].Width);
+        Assert.Equal("orc", loaded.ScriptVariables["target"]);
         Assert.Equal(1, loaded.SavedLayouts["Reading"].Version);
     }
 

@@ -11,7 +11,7 @@ public sealed class WargaleTests
     {
         schema = 1, game = "Wargale", character = "#21", world, mode, handle = "Rowan", title = "Rowan's private Wargale",
         biome = "eternus", region = "mystic", season = 3, running = true, x, y = 0, location, map, depth,
-        conditions = new[] { "hidden", "resting" }, observers = 0, players = 0
+        conditions = new[] { "hidden", "resting" }, observers = 0, players = 0, home = "the hut by the ford", recoveryWait = 12, slowness = 30
     });
 
     static string Page(int page, bool complete, object[] cells, bool reset = false, string snapshot = "", object[]? features = null, bool extra = false, string map = "surface")
@@ -45,6 +45,7 @@ public sealed class WargaleTests
         Assert.Equal(("#21", "#22", "private", "Rowan", "Rowan's private Wargale"), (state.Character, state.World, state.Mode, state.CharacterName, state.WorldName));
         Assert.Equal(("eternus", "mystic", 3, true), (state.Race, state.Calling, state.Day, state.Running));
         Assert.Equal(["hidden", "resting"], state.Conditions);
+        Assert.Equal(("the hut by the ford", 12, 30), (state.Home, state.RecoveryWait, state.Slowness));
 
         Assert.True(state.Feed("Wargale.Surroundings", Surroundings(0, false)));
         Assert.False(state.HasSurroundings);
@@ -143,6 +144,7 @@ public sealed class WargaleTests
         })
             Assert.False(state.Feed("Wargale.State", invalid));
         Assert.False(state.Feed("Char.Vitals", State("#30")));
+        Assert.False(state.Feed("Wargale.State", null!));
         Assert.Equal(("#22", 0, "Rowan"), (state.World, state.X, state.CharacterName));
 
         Assert.False(state.Feed("Wargale.Comm", Json(new { schema = 1, character = "#31", world = "#22", channel = "whisper", sender = "Other", text = "private" })));

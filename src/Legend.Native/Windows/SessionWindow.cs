@@ -101,7 +101,7 @@ public partial class SessionWindow : Window
         InitializeRestMode();
         Title = "Legend — " + profile.Name;
         WorldName.Text = profile.Name;
-        ProfileText.Text = string.IsNullOrWhiteSpace(profile.Host) ? "Unsaved session" : $"{profile.Host}:{profile.Port}";
+        ProfileText.Text = HeaderEndpoint.Text = string.IsNullOrWhiteSpace(profile.Host) ? "Unsaved session" : $"{profile.Host}:{profile.Port}";
         ApplyAppearance();
         ApplyWorldAccent();
         GmcpList.ItemsSource = _gmcpItems;

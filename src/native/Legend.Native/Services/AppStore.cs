@@ -16,6 +16,7 @@ public sealed class AppStore
     public Dictionary<string, List<string>> Histories { get; set; } = [];
     public WindowLayout? ConnectionManagerLayout { get; set; }
     public Dictionary<string, WindowLayout> WindowLayouts { get; set; } = [];
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, string> ScriptVariables { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, string> LastScriptPaths { get; set; } = [];
     public List<string> ScriptFiles { get; set; } = [];
@@ -65,6 +66,7 @@ public sealed class AppStore
     }
     public bool RpgnGamesExpanded { get; set; } = true;
     public Dictionary<string, bool> CompactMapWorlds { get; set; } = new();
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public Dictionary<string, SavedLayout> SavedLayouts { get; set; } = new(StringComparer.OrdinalIgnoreCase);
     public Dictionary<string, Dictionary<int, string>> FunctionKeysProtected { get; set; } = [];
     public Dictionary<string, Dictionary<string, string>> MacroKeysProtected { get; set; } = [];

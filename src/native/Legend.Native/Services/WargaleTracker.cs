@@ -61,7 +61,7 @@ internal sealed class WargaleTracker
     public void CancelPrivateChange(string previousMode) { if (Mode != "") return; Mode = previousMode; Changed?.Invoke(); }
     public bool Feed(string module, string payload)
     {
-        if (module is not ("Wargale.State" or "Wargale.Map" or "Wargale.Surroundings" or "Wargale.Comm" or "Wargale.Journal")) return false;
+        if (module is not ("Wargale.State" or "Wargale.Map" or "Wargale.Surroundings" or "Wargale.Comm" or "Wargale.Journal") || payload is null) return false;
         try
         {
             using var document = JsonDocument.Parse(payload);
@@ -90,6 +90,7 @@ internal sealed class WargaleTracker
         CharacterName = Text(data, "handle", 80) ?? Text(data, "place", 80) ?? ""; WorldName = Text(data, "title") ?? Text(data, "area") ?? "";
         Race = Text(data, "biome", 80) ?? ""; Calling = Text(data, "region", 80) ?? "";
         Day = Number(data, "season", out var day) || Number(data, "stamina", out day) ? day : 0; Running = Flag(data, "running") || Flag(data, "resolving");
+        Home = Text(data, "home") ?? ""; RecoveryWait = Number(data, "recoveryWait", out var wait) ? wait : 0; Slowness = Number(data, "slowness", out var slowness) ? slowness : 0;
         return true;
     }
     // Pages 1.. follow page 0 in order within one snapshot; a page-0 header without reset only opens the transaction.
