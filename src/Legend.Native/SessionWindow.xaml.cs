@@ -163,7 +163,7 @@ public partial class SessionWindow : Window
             var connectionVersion = _mapConnectionVersion;
             var requestVersion = _mapRequestVersion;
             var requesting = _mapRequestLocation;
-            var allowed = _session.IsConnected && MapOpen && _maravillaDetected && _mapProtocol.Atlas is not null;
+            var allowed = _session.IsConnected && MapOpen && !_mapStopping && _maravillaDetected && _mapProtocol.Atlas is not null;
             if (allowed != _mapProtocol.Enabled)
             {
                 _mapProtocol.Enabled = allowed;

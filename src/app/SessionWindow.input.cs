@@ -186,7 +186,9 @@ public partial class SessionWindow
     private void StartLog_Click(object s, RoutedEventArgs e)
     {
         var dialog = new Microsoft.Win32.SaveFileDialog { FileName = $"{_profile.Name}-{DateTime.Now:yyyy-MM-dd}.txt", Filter = "Text log|*.txt|All files|*.*" };
-        if (dialog.ShowDialog(this) == true) { _logger.Start(dialog.FileName, _profile.Name); SetStatus(LoggingStateText, "Log: active", "Success"); }
+        if (dialog.ShowDialog(this) != true) return;
+        try { _logger.Start(dialog.FileName, _profile.Name); SetStatus(LoggingStateText, "Log: active", "Success"); }
+        catch (Exception ex) { SetStatus(LoggingStateText, "Log failed: " + ex.Message, "Danger"); }
     }
     private void StopLog_Click(object s, RoutedEventArgs e) { _logger.Stop(); SetStatus(LoggingStateText, "Log: off", "Muted"); }
 }

@@ -8,12 +8,13 @@ sealed class WargaleConversationPane: UserControl {
   readonly WargaleTracker _state; readonly ComboBox _channel; readonly RichTextBox _output;
   WargaleMessage? _last; int _count=-1;
   internal WargaleConversationPane(WargaleTracker state){
-    _channel=new ComboBox{Width=120}; _channel.SelectedIndex=0;
+    _channel=new ComboBox{Width=120};
     _output=new RichTextBox{IsReadOnly=true,BorderThickness=new Thickness(0),VerticalScrollBarVisibility=ScrollBarVisibility.Auto,Padding=new Thickness(10)};
     _state=state;
     var root=new DockPanel();
     var bar=new WrapPanel{Margin=new Thickness(4)};
     foreach(var item in new[]{"All","Say","Whisper","Emote"})_channel.Items.Add(item);
+    _channel.SelectedIndex=0;
     _channel.SelectionChanged+=delegate{_count=-1;Refresh();};
     bar.Children.Add(_channel);
     var clear=new Button{Content="Clear this view",Padding=new Thickness(8,3,8,3)};

@@ -27,6 +27,13 @@ public sealed class StoreTests
         Assert.Equal(300, loaded.SavedLayouts["reading"].Panels!["output"].Width);
         Assert.Equal("orc", loaded.ScriptVariables["target"]);
         Assert.Equal(1, loaded.SavedLayouts["Reading"].Version);
+
+        // A damaged file loads as an empty store and is kept, so the next save does not lose it.
+        File.WriteAllText(file, "{\"Profiles\": [");
+        var empty = AppStore.Load();
+        Assert.Empty(empty.Profiles);
+        empty.Save();
+        Assert.Equal("{\"Profiles\": [", File.ReadAllText(file + ".bad"));
     }
 
     [Fact]

@@ -195,6 +195,7 @@ internal static class ManagerPersistenceChecks
             manager.Show();
             await PumpAsync();
             if (manager.Left < SystemParameters.VirtualScreenLeft ||
+                manager.Left + manager.Width > SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth ||
                 manager.Top < SystemParameters.VirtualScreenTop ||
                 manager.Top + 60 > SystemParameters.VirtualScreenTop +
                     SystemParameters.VirtualScreenHeight)

@@ -28,8 +28,8 @@ internal static class MaravillaAppearance
             image.Freeze();
             return image;
         }
-        // A locked or partially copied asset leaves Maravilla without artwork instead of crashing.
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException)
+        // A locked, partially copied or corrupt asset leaves Maravilla without artwork instead of crashing.
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or FormatException)
         {
             return null;
         }

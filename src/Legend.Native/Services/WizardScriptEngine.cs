@@ -179,8 +179,7 @@ public sealed class WizardScriptEngine
         catch (Exception ex) { outcome = "Error: " + ex.Message; _echo("[Script error] " + ex.Message + "\n"); }
         finally
         {
-            lock (_gate) { _input?.TrySetCanceled(); _input = null; }
-            if (ReferenceEquals(_runCancellation, cancellation)) _runCancellation = null;
+            lock (_gate) { _input?.TrySetCanceled(); _input = null; if (ReferenceEquals(_runCancellation, cancellation)) _runCancellation = null; }
             cancellation.Dispose();
             _matches.Clear();
             ResetPause();
@@ -189,7 +188,7 @@ public sealed class WizardScriptEngine
         }
     }
 
-    public void Stop() => _runCancellation?.Cancel();
+    public void Stop() { lock (_gate) _runCancellation?.Cancel(); }
 
     public void Feed(string text)
     {

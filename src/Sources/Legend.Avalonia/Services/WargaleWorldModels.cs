@@ -13,7 +13,7 @@ internal sealed record WargaleResource(string Name, int Quantity);
 /// </summary>
 internal sealed record WargaleStorage(string Id, string Name, double Used, double Capacity, string UsedLabel, string CapacityLabel)
 {
-    public double Percent => Used < 0 ? 0 : Math.Clamp(Used / Capacity * 100, 0, 100);
+    public double Percent => Used <= 0 ? 0 : Math.Clamp(Used / Capacity * 100, 0, 100);
     public string CapacityText => Used < 0 ? "Capacity use unavailable" : $"{UsedLabel} of {CapacityLabel} · {Percent:0}%";
 }
 

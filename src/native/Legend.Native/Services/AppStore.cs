@@ -31,7 +31,12 @@ public sealed class AppStore
     {
         if (Environment.GetEnvironmentVariable("LEGEND_VERIFY") == "1") return new();
         try { return !File.Exists(FilePath) ? new() : JsonSerializer.Deserialize<AppStore>(File.ReadAllText(FilePath)) ?? new(); }
-        catch { return new(); }
+        catch
+        {
+            // The unreadable file is kept beside the new one, so the next Save cannot lose it.
+            try { File.Copy(FilePath, FilePath + ".bad", true); } catch { }
+            return new();
+        }
     }
 
     public void Save()

@@ -173,7 +173,7 @@ internal static class FloatingControlChecks
             handsPanel.SetBounds(new Rect(comfortableHandsBounds.Left, comfortableHandsBounds.Top, 280, 36));
             game.UpdateLayout();
             // The right hand's label stays inside the narrow card.
-            var rightLabelEdge = rightLabel.TranslatePoint(new Point(rightLabel.ActualWidth, 0), handsPanel).X;
+            var rightLabelEdge = longRightLabel.TranslatePoint(new Point(longRightLabel.ActualWidth, 0), handsPanel).X;
             if (rightLabelEdge > handsPanel.ActualWidth) return VerificationFailure.At();
             // Narrow dual-hand labels keep a centre gap of at least 12 pixels.
             var narrowLeftEdge = leftLabel.TranslatePoint(new Point(leftLabel.ActualWidth, 0), handBody).X;

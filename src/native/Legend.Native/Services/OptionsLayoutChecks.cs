@@ -105,7 +105,8 @@ internal static class OptionsLayoutChecks
             var outsideVirtualScreen = JsonSerializer.Deserialize<SavedLayout>(saveSnapshot)!;
             outsideVirtualScreen.Window.Left = 1_000_000; outsideVirtualScreen.Window.Top = -1_000_000;
             sessionB.ApplySavedLayout(outsideVirtualScreen);
-            if (sessionB.Left < SystemParameters.VirtualScreenLeft || sessionB.Top < SystemParameters.VirtualScreenTop) return VerificationFailure.At();
+            if (sessionB.Left < SystemParameters.VirtualScreenLeft || sessionB.Top < SystemParameters.VirtualScreenTop ||
+                sessionB.Left + sessionB.Width > SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth) return VerificationFailure.At();
 
             // A damaged arrangement is rejected without the prior valid in-memory geometry being partially replaced.
             var damaged = JsonSerializer.Deserialize<SavedLayout>(saveSnapshot)!;

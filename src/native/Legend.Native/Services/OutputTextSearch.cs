@@ -61,6 +61,7 @@ internal sealed class OutputTextSearch
                 if (pointer.CompareTo(end) <= 0)
                     return segment.Index + Math.Clamp(segment.Start.GetOffsetToPosition(pointer), 0, segment.Text.Length);
             }
+            else if (pointer.CompareTo(segment.Start) == 0) return segment.Index;
             last = segment.Index + segment.Text.Length;
         }
 
