@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         {
             _worldDragCandidate = WorldItem(e.OriginalSource as DependencyObject)?.DataContext is ConnectionProfile profile
                 ? profile.Id
-                : (Guid?)null;
+                : null;
             _restoreWorldEditor = _worldDragCandidate.HasValue ? CaptureWorldEditor() : null;
             _worldDragStart = e.GetPosition(ProfilesList);
         };

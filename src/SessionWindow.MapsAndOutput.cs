@@ -176,8 +176,7 @@ public partial class SessionWindow : Window
             // Compare request versions after the write completes so a newer request made
             // meanwhile is not mistaken for the request that was just sent.
             if (!allowed || connectionVersion != _mapConnectionVersion || !requesting) return;
-            var command = _mapProtocol.LocationRequest;
-            var sent = await _session.WriteAsync(command).ConfigureAwait(true);
+            var sent = await _session.WriteAsync(_mapProtocol.LocationRequest).ConfigureAwait(true);
             if (connectionVersion != _mapConnectionVersion) return;
             if (!sent)
             {
@@ -349,9 +348,9 @@ public partial class SessionWindow : Window
             var oldParagraph = Output.Document.Blocks.LastBlock as Paragraph;
             if (oldParagraph is null || Output.Selection.End.CompareTo(oldParagraph.ContentStart) >= 0)
             {
-                var oldText = new OutputTextSearch(Output.Document);
-                _selectedOutputRange = (oldText.IndexOf(Output.Selection.Start),
-                    Math.Min(oldText.IndexOf(Output.Selection.End), Math.Max(0, oldText.Text.Length - 1)));
+                var search = new OutputTextSearch(Output.Document);
+                _selectedOutputRange = (search.IndexOf(Output.Selection.Start),
+                    Math.Min(search.IndexOf(Output.Selection.End), Math.Max(0, search.Text.Length - 1)));
             }
         }
         offset = Output.VerticalOffset;

@@ -38,27 +38,27 @@ public partial class SessionWindow
         {
             RefreshWargale();
             if (newLayout && Workspace.ActualWidth >= 900)
-            { ShowVitals(); double s = Workspace.ActualWidth; var output = _floating["output"].Bounds;
-                _floating["output"].SetBounds(new Rect(output.X, output.Y, Math.Max(400, s - 320), output.Height));
-                _floating["vitals"].SetBounds(new Rect(s - 305, 0, 300, 110)); }
+            { ShowVitals(); double workspaceWidth = Workspace.ActualWidth; var output = _floating["output"].Bounds;
+                _floating["output"].SetBounds(new Rect(output.X, output.Y, Math.Max(400, workspaceWidth - 320), output.Height));
+                _floating["vitals"].SetBounds(new Rect(workspaceWidth - 305, 0, 300, 110)); }
         };
         RefreshWargale();
     }
     private void RefreshWargale()
     {
-        bool w = WargaleMode;
-        WargaleContextItem.Visibility = WargaleChatMenu.Visibility = WargaleJournalMenu.Visibility = WargaleConversationMenu.Visibility = w ? Visibility.Visible : Visibility.Collapsed;
-        WargaleStorageMenu.Visibility = WargaleResourcesMenu.Visibility = WargaleWeatherMenu.Visibility = WargaleWorldsMenu.Visibility = w ? Visibility.Visible : Visibility.Collapsed;
-        WargaleMenu.Visibility = w ? Visibility.Visible : Visibility.Collapsed;
-        MaravillaMenu.Visibility = w ? Visibility.Collapsed : Visibility.Visible;
+        bool wargale = WargaleMode;
+        WargaleContextItem.Visibility = WargaleChatMenu.Visibility = WargaleJournalMenu.Visibility = WargaleConversationMenu.Visibility = wargale ? Visibility.Visible : Visibility.Collapsed;
+        WargaleStorageMenu.Visibility = WargaleResourcesMenu.Visibility = WargaleWeatherMenu.Visibility = WargaleWorldsMenu.Visibility = wargale ? Visibility.Visible : Visibility.Collapsed;
+        WargaleMenu.Visibility = wargale ? Visibility.Visible : Visibility.Collapsed;
+        MaravillaMenu.Visibility = wargale ? Visibility.Collapsed : Visibility.Visible;
         Title = $"Legend — {_profile.Name}{(_wargale.HasState ? $" ({_wargale.Mode})" : "")}";
         RefreshWargalePause(); WargaleContextText.Text = _wargale.HasState ? $"{_wargale.CharacterName} · {(_wargale.Mode == "shared" ? "Shared world" : "Private world")} · Day {_wargale.Day} · {(_wargale.Running ? "Time flows" : "Paused")}" : "Wargale · enter a character to open your fieldbook";
-        _statuses.SetWargaleMode(w);
+        _statuses.SetWargaleMode(wargale);
         _wargaleMap?.Refresh(_wargale);
         _wargaleJournal?.Refresh(_wargale);
         _wargaleConversations?.Refresh();
         _wargaleResources?.Refresh(_wargale); _wargaleStorage?.Refresh(_wargale); _wargaleWeather?.Refresh(_wargale); _wargaleWorlds?.Refresh(_wargale, _session.IsConnected);
-        if (w && _wargaleChat is null && _floating.ContainsKey("output") &&
+        if (wargale && _wargaleChat is null && _floating.ContainsKey("output") &&
             (_store.WindowLayouts.GetValueOrDefault($"{_profile.Id}:floating:wargale-chat")?.IsVisible ?? false)) ShowWargaleChat();
     }
     internal void FeedWargale(string module, string payload)

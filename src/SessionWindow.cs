@@ -126,10 +126,10 @@ public partial class SessionWindow : Window
                 _store.Save();
             }
         });
-        _session.GmcpReceived += (m, d) => Dispatcher.Invoke(() =>
+        _session.GmcpReceived += (module, payload) => Dispatcher.Invoke(() =>
         {
-            _indicators.FeedGmcp(m, d);
-            _gmcpItems.Insert(0, new GmcpDisplayEntry(m, d ?? ""));
+            _indicators.FeedGmcp(module, payload);
+            _gmcpItems.Insert(0, new GmcpDisplayEntry(module, payload ?? ""));
             while (_gmcpItems.Count > 200)
                 _gmcpItems.RemoveAt(_gmcpItems.Count - 1);
         });
@@ -440,7 +440,7 @@ public partial class SessionWindow : Window
 
     void RefreshWargalePause()
     {
-        if (_pausePending is { } pending && (!_session.IsConnected || !_wargale.HasState || pending.Item1 != _wargale.Character || pending.Item2 != _wargale.World || pending.Item3 != _wargale.Running))
+        if (_pausePending is { } pending && (!_session.IsConnected || !_wargale.HasState || pending.Character != _wargale.Character || pending.World != _wargale.World || pending.Running != _wargale.Running))
         {
             _pausePending = null;
             _pauseTimeout.Stop();

@@ -99,7 +99,7 @@ internal sealed class WargaleMapPane : UserControl
         private double _centerX, _centerY, _scale;
         private string? _world, _character, _map;
         private Point? _drag;
-        private int _x = int.MinValue, _y;
+        private int _lastMapX = int.MinValue, _lastMapY;
         private object? _cells, _marks, _features;
         private Point? _hover;
         private (int X, int Y)? _selection;
@@ -144,9 +144,9 @@ internal sealed class WargaleMapPane : UserControl
                 _selection = null; _hover = null; ToolTip = null; _description = "";
             }
 
-            if (fresh || _x != _state.MapX || _y != _state.MapY || !ReferenceEquals(_cells, _state.Cells) || !ReferenceEquals(_marks, _state.Waypoints) || !ReferenceEquals(_features, _state.Features))
+            if (fresh || _lastMapX != _state.MapX || _lastMapY != _state.MapY || !ReferenceEquals(_cells, _state.Cells) || !ReferenceEquals(_marks, _state.Waypoints) || !ReferenceEquals(_features, _state.Features))
             {
-                _x = _state.MapX; _y = _state.MapY;
+                _lastMapX = _state.MapX; _lastMapY = _state.MapY;
                 _cells = _state.Cells; _marks = _state.Waypoints; _features = _state.Features;
                 InvalidateVisual();
             }
@@ -231,11 +231,11 @@ internal sealed class WargaleMapPane : UserControl
                     double top = point.Y - _scale / 2 + 2;
                     double fold = Math.Clamp(_scale * .27, 5, 13);
                     StreamGeometry corner = new();
-                    using (StreamGeometryContext r = corner.Open())
+                    using (StreamGeometryContext geometry = corner.Open())
                     {
-                        r.BeginFigure(new(right - fold, top), true, true);
-                        r.LineTo(new(right, top + fold), true, false);
-                        r.LineTo(new(right, top), true, false);
+                        geometry.BeginFigure(new(right - fold, top), true, true);
+                        geometry.LineTo(new(right, top + fold), true, false);
+                        geometry.LineTo(new(right, top), true, false);
                     }
                     dc.DrawGeometry(WargaleAppearance.Accent(night), new Pen(Brushes.Black, .8), corner);
                 }
@@ -269,14 +269,14 @@ internal sealed class WargaleMapPane : UserControl
                 }
             }
 
-            Brush highlight = (Brush)Application.Current.Resources["Text"];
+            Brush labelBrush = (Brush)Application.Current.Resources["Text"];
             foreach (WargaleWaypoint mark in _state.Waypoints)
             {
                 Point point = At(mark.X, mark.Y);
                 dc.DrawEllipse(WargaleAppearance.Accent(night), new Pen(Brushes.Black, 1), point, 4, 4);
                 if (_scale > 25)
                 {
-                    dc.DrawText(Text(mark.Name, highlight, 10), new(point.X + 7, point.Y - 7));
+                    dc.DrawText(Text(mark.Name, labelBrush, 10), new(point.X + 7, point.Y - 7));
                 }
             }
 

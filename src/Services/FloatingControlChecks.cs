@@ -72,7 +72,7 @@ internal static class FloatingControlChecks
                 || !command.IsAncestorOf((DependencyObject)game.FindName("CommandBox"))) return VerificationFailure.At();
             // Commands cannot be closed and show no title bar.
             if (command.CanClose || ((FrameworkElement)command.FindName("HeaderFrame")).Visibility != Visibility.Collapsed) return VerificationFailure.At();
-            if (((ContextMenu)command.ContextMenu).Items.OfType<MenuItem>().Any(item => item.Header.ToString()!.StartsWith("Close"))) return VerificationFailure.At();
+            if (command.ContextMenu.Items.OfType<MenuItem>().Any(item => item.Header.ToString()!.StartsWith("Close"))) return VerificationFailure.At();
             command.Close();
             if (!command.IsVisible) return VerificationFailure.At();
             var commandMenu = ((TextBox)game.FindName("CommandBox")).ContextMenu;
@@ -83,7 +83,7 @@ internal static class FloatingControlChecks
                 var others = panels.Where(other => other != panel).ToDictionary(other => other.Kind, other => other.Bounds);
                 panel.MoveBy(27, 13);
                 panel.ResizeBy("bottom-right", -19, 12);
-                ((MenuItem)((ContextMenu)panel.ContextMenu).Items.OfType<MenuItem>().Single(item => item.Header.ToString() == "Reset size and position"))
+                panel.ContextMenu.Items.OfType<MenuItem>().Single(item => item.Header.ToString() == "Reset size and position")
                     .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
                 if (panel.Bounds != game.DefaultControlBounds(panel.Kind) || others.Any(pair => game.FloatingControls[pair.Key].Bounds != pair.Value)) return VerificationFailure.At();
             }
@@ -124,7 +124,7 @@ internal static class FloatingControlChecks
                 panel.SetBounds(firstBounds);
             }
             // The close button removes the panel until the user restores it.
-            ((MenuItem)((ContextMenu)output.ContextMenu).Items.OfType<MenuItem>().Single(item => item.Header.ToString() == "Close window"))
+            output.ContextMenu.Items.OfType<MenuItem>().Single(item => item.Header.ToString() == "Close window")
                 .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
             if (output.IsVisible || !command.IsVisible || !game.IsVisible) return VerificationFailure.At();
             output.Show();
@@ -286,7 +286,7 @@ internal static class FloatingControlChecks
                    && reopened.FloatingControls["hands"].Bounds == expectedHands
                    && reopened.FloatingControls["compass"].Bounds == expectedCompass
                    && reopened.FloatingControls["statuses"].Bounds == expectedStatusList
-                   && ((FloatingPanel)reopened.FloatingControls["command"]).IsVisible;
+                   && reopened.FloatingControls["command"].IsVisible;
         }
         finally { reopened.Close(); }
     }

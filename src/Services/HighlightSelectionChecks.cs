@@ -44,7 +44,7 @@ internal static class HighlightSelectionChecks
                 output.Document.Blocks.Clear();
                 output.Document.Blocks.Add(paragraph);
                 output.Selection.Select(first.ContentStart, second.ContentEnd);
-                ((ContextMenu)menu).RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
+                menu.RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
                 if (!item.IsEnabled)
                     return VerificationFailure.At();
                 output.Selection.Select(output.Document.ContentStart, output.Document.ContentStart);
@@ -71,11 +71,11 @@ internal static class HighlightSelectionChecks
                 highlight = null;
                 if (store.Highlights.Count != 1)
                     return VerificationFailure.At();
-                ((ContextMenu)menu).RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
+                menu.RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
                 if (item.IsEnabled)
                     return VerificationFailure.At();
                 output.Selection.Select(first.ContentStart, first.ContentStart.GetPositionAtOffset(2));
-                ((ContextMenu)menu).RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
+                menu.RaiseEvent(new RoutedEventArgs(ContextMenu.OpenedEvent));
                 if (item.IsEnabled)
                     return VerificationFailure.At();
             }

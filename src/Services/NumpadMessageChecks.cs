@@ -13,7 +13,7 @@ internal static class NumpadMessageChecks
     private const int KeyDown = 0x0100, KeyUp = 0x0101, Character = 0x0102, SystemKeyDown = 0x0104;
 
     private static IntPtr Key(int scan, bool extended = false, bool repeat = false) =>
-        (IntPtr)(1 | scan << 16 | (extended ? 1 << 24 : 0) | (repeat ? 1 << 30 : 0));
+        1 | scan << 16 | (extended ? 1 << 24 : 0) | (repeat ? 1 << 30 : 0);
 
     private static bool Send(IntPtr window, int message, IntPtr parameter)
     {

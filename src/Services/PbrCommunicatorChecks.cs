@@ -67,7 +67,7 @@ internal static class PbrCommunicatorChecks
 
             // PBR Only is global: other worlds create no panel, and the setting survives the store,
             // export/import and the options window.
-            ((ToggleButton)pane.OnlyBox).IsChecked = true;
+            pane.OnlyBox.IsChecked = true;
             other.ReceiveGameText("[PBR Channel 4] Another world's ordinary output.\n");
             if (other.Communicator != null || !GameText(other).Contains("Another world's ordinary output")) return VerificationFailure.At();
             if (!store.Settings.PbrCommunicatorOnly
@@ -102,7 +102,7 @@ internal static class PbrCommunicatorChecks
                     || !Text(pane.Output).Contains("secret transmission")
                     || !File.ReadAllText(logPath).Contains("secret transmission"))
                     return VerificationFailure.At();
-                var ordinary = ((Control)game).FindName("Output");
+                var ordinary = game.FindName("Output");
                 var echoedRun = ((RichTextBox)ordinary).Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<Run>()).First(run => run.Text.Contains("After the radio"));
                 if (echoedRun.Foreground is not SolidColorBrush { Color: var live } || live != (Color)ColorConverter.ConvertFromString("#D76C6C"))
                     return VerificationFailure.At();
@@ -114,7 +114,7 @@ internal static class PbrCommunicatorChecks
             }
 
             // With PBR Only off, transmissions stay in the game output as well.
-            ((ToggleButton)pane.OnlyBox).IsChecked = false;
+            pane.OnlyBox.IsChecked = false;
             game.ShowPbrCommunicator();
             game.ReceiveGameText("[PBR Channel 20] Anonymous radio message.\r\n");
             if (store.Settings.PbrCommunicatorOnly || !GameText(game).Contains("Anonymous radio message")) return VerificationFailure.At();
@@ -172,7 +172,7 @@ internal static class PbrCommunicatorChecks
             pane.Append(new AnsiSpan("[PBR Channel 1] More incoming output.\n", null, false, WizardHighlight.None, null));
             await Settle();
             if (Math.Abs(pane.Output.VerticalOffset - paused) > 1) return VerificationFailure.At();
-            if (!((ContextMenu)pane.Output.ContextMenu!).Items.OfType<MenuItem>()
+            if (!pane.Output.ContextMenu!.Items.OfType<MenuItem>()
                 .Any(item => item.Header.ToString() == "Copy selected text")) return VerificationFailure.At();
 
             // An oversized message is truncated for display.

@@ -396,7 +396,7 @@ internal static class WargaleModeChecks
                 return VerificationFailure.At();
             }
 
-            ((System.Windows.Controls.Primitives.ToggleButton)chatPane.DisplayOption).IsChecked = true;
+            chatPane.DisplayOption.IsChecked = true;
             game.ReceiveGameText("[Chat] Rowan: In both places.\r\n");
             if (!OutputText(chatPane.Output).Contains("In both places.") ||
                 !OutputText(output).Contains("In both places.") ||
@@ -437,7 +437,7 @@ internal static class WargaleModeChecks
             {
                 ThemeService.Apply(new LegendSettings { NightMode = nightMode, TerminalTextColor = "#809090" });
                 game.UpdateLayout();
-                var terminalBrush = (Brush)((Control)game.FindName("Output")).Foreground;
+                var terminalBrush = ((Control)game.FindName("Output")).Foreground;
                 var location = (TextBlock)game.FindName("HeaderWorldName");
                 if (!ReferenceEquals(terminalBrush, Application.Current.Resources["TerminalText"]) ||
                     ((SolidColorBrush)location.Foreground).Color != ((SolidColorBrush)WargaleAppearance.Accent(nightMode)).Color)
