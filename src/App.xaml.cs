@@ -70,8 +70,7 @@ public partial class App : System.Windows.Application
         try
         {
             ThemeService.Apply(AppStore.Load().Settings);
-            var mainWindow = new MainWindow();
-            mainWindow.Show();
+            new MainWindow().Show();
             if (!e.Args.Contains("--verify-windows") && Environment.GetEnvironmentVariable("LEGEND_VERIFY") != "1") return;
             var loggingPath = Path.Combine(Environment.CurrentDirectory, "native-logger-smoke.txt");
             if (File.Exists(loggingPath)) File.Delete(loggingPath);
@@ -94,20 +93,19 @@ public partial class App : System.Windows.Application
             var loggingOk = loggingText.Contains("Welcome back") && loggingText.Contains("Second welcome")
                 && loggingText.Contains("Third welcome") && !loggingText.Contains("\u001b")
                 && loggingText.Contains("Disconnected");
-            var session = new AppStore();
-            var first = new SessionWindow(new ConnectionProfile { Name = "Verification One" }, session)
+            var store = new AppStore();
+            var first = new SessionWindow(new ConnectionProfile { Name = "Verification One" }, store)
             { Left = 120, Top = 100, Width = 900, Height = 620 };
-            var second = new SessionWindow(new ConnectionProfile { Name = "Verification Two" }, session)
+            var second = new SessionWindow(new ConnectionProfile { Name = "Verification Two" }, store)
             { Left = 260, Top = 180, Width = 820, Height = 560 };
             first.Show();
             second.Show();
-            var options = new OptionsWindow(session);
-            options.Show();
-            var appearance = new AppearanceWindow(session);
-            var highlights = new HighlightWindow(session, null);
-            var aliases = new AliasWindow(session);
+            new OptionsWindow(store).Show();
+            var appearance = new AppearanceWindow(store);
+            var highlights = new HighlightWindow(store, null);
+            var aliases = new AliasWindow(store);
             var scripts = new ScriptWindow(
-                new WizardScriptEngine(_ => Task.CompletedTask, _ => { }, null), session, Guid.NewGuid());
+                new WizardScriptEngine(_ => Task.CompletedTask, _ => { }, null), store, Guid.NewGuid());
             appearance.Show();
             highlights.Show();
             aliases.Show();

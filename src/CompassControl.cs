@@ -36,9 +36,9 @@ public sealed class CompassControl : UserControl
             Grid.SetColumn(cell, col);
             compass.Children.Add(cell);
         }
-        Ellipse center = new() { Width = 10, Height = 10, StrokeThickness = 1.2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        var dot = Cell(ExitDirection.Out, center);
-        Grid.SetRow(dot, 1); Grid.SetColumn(dot, 1); compass.Children.Add(dot);
+        Ellipse centerDot = new() { Width = 10, Height = 10, StrokeThickness = 1.2, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var centerCell = Cell(ExitDirection.Out, centerDot);
+        Grid.SetRow(centerCell, 1); Grid.SetColumn(centerCell, 1); compass.Children.Add(centerCell);
 
         var separator = new Border { Width = 1, Margin = new Thickness(0, 6, 0, 6 ) };
         separator.SetResourceReference(Border.BackgroundProperty, "Line");
@@ -67,8 +67,7 @@ public sealed class CompassControl : UserControl
 
         HorizontalContentAlignment = HorizontalAlignment.Stretch;
         VerticalContentAlignment = VerticalAlignment.Stretch;
-        var viewbox = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, Child = root, Margin = new Thickness(1) };
-        Content = viewbox;
+        Content = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both, Child = root, Margin = new Thickness(1) };
         Update(ExitDirection.None, false);
     }
 
@@ -90,24 +89,24 @@ public sealed class CompassControl : UserControl
     {
         HighlightedDirections = exits;
         HasExitData = known;
-        foreach (var (direction, cells) in _directions)
+        foreach (var (direction, cell) in _directions)
         {
             var active = known && exits.HasFlag(direction);
-            cells.Icon.SetResourceReference(Shape.StrokeProperty, active ? "Gold" : "Muted");
+            cell.Icon.SetResourceReference(Shape.StrokeProperty, active ? "Gold" : "Muted");
             if (active)
             {
-                cells.Icon.SetResourceReference(Shape.FillProperty, "Gold");
-                cells.Border.SetResourceReference(Border.BackgroundProperty, "AccentSoft");
+                cell.Icon.SetResourceReference(Shape.FillProperty, "Gold");
+                cell.Border.SetResourceReference(Border.BackgroundProperty, "AccentSoft");
             }
             else
             {
-                cells.Icon.Fill = Brushes.Transparent;
-                cells.Border.Background = Brushes.Transparent;
+                cell.Icon.Fill = Brushes.Transparent;
+                cell.Border.Background = Brushes.Transparent;
             }
-            cells.Icon.Opacity = active ? 1 : .55;
-            cells.Border.ToolTip = $"{direction} — {(active ? "exit available" : known ? "no exit reported" : "waiting for exit updates from the game")}";
-            if (direction == ExitDirection.Out) cells.Border.ToolTip += " (center dot)";
-            AutomationProperties.SetName(cells.Border, cells.Border.ToolTip.ToString()!);
+            cell.Icon.Opacity = active ? 1 : .55;
+            cell.Border.ToolTip = $"{direction} — {(active ? "exit available" : known ? "no exit reported" : "waiting for exit updates from the game")}";
+            if (direction == ExitDirection.Out) cell.Border.ToolTip += " (center dot)";
+            AutomationProperties.SetName(cell.Border, cell.Border.ToolTip.ToString()!);
         }
         var available = !known ? "Waiting for exit updates from the game." : exits == ExitDirection.None ? "No exits reported." : "Available exits: " + string.Join(", ", _directions.Keys.Where(d => exits.HasFlag(d))) + ".";
         AutomationProperties.SetName(this, "Compass. " + available);

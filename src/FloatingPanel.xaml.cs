@@ -122,7 +122,7 @@ public partial class FloatingPanel : UserControl
         Visibility = Kind == "command" || layout?.IsVisible is not false ? Visibility.Visible : Visibility.Collapsed;
         if (layout?.ZIndex >= 0)
         {
-            // Keep every rendered panel above the workspace content; injected commands use 10000 below.
+            // Keep every rendered panel above the workspace content; the command panel uses 10000 below.
             Panel.SetZIndex(this, Kind == "command" ? 10000 : Math.Clamp(layout.ZIndex, 0, 9999));
         }
         else { BringForward(); }
@@ -186,7 +186,7 @@ public partial class FloatingPanel : UserControl
         var ordinary = _workspace.Children.OfType<FloatingPanel>().Where(panel => panel.Kind != "command").OrderBy(Panel.GetZIndex).ToList();
         ordinary.Remove(this); ordinary.Add(this);
         for (var index = 0; index < ordinary.Count; index++) { Panel.SetZIndex(ordinary[index], index); }
-        foreach (var injected in _workspace.Children.OfType<FloatingPanel>().Where(panel => panel.Kind == "command")) { Panel.SetZIndex(injected, 10000); }
+        foreach (var commandPanel in _workspace.Children.OfType<FloatingPanel>().Where(panel => panel.Kind == "command")) { Panel.SetZIndex(commandPanel, 10000); }
     }
     private void Panel_MouseDown(object sender, MouseButtonEventArgs e) => BringForward();
     private void Grip_Start(object sender, DragStartedEventArgs e) { FinishKeyboardAdjustment(); BringForward(); _dragStart = Mouse.GetPosition(_workspace); _dragBounds = Bounds; }

@@ -39,7 +39,7 @@ internal static class ScriptCatalog
             .Where(item => item.Archived == archived && (archived || File.Exists(item.Path)))
             .ToList();
         var comparer = StringComparer.OrdinalIgnoreCase;
-        IEnumerable<ScriptEntry> sorted = store.ScriptSort switch
+        IOrderedEnumerable<ScriptEntry> sorted = store.ScriptSort switch
         {
             "AddedNewest" => entries.OrderByDescending(item => item.AddedUtc),
             "AddedOldest" => entries.OrderBy(item => item.AddedUtc),
@@ -48,7 +48,7 @@ internal static class ScriptCatalog
             _ => entries.OrderBy(item => System.IO.Path.GetFileName(item.Path), comparer)
         };
         // Ties are broken by file name, then by full path.
-        return ((IOrderedEnumerable<ScriptEntry>)sorted).ThenBy(item => System.IO.Path.GetFileName(item.Path), comparer)
+        return sorted.ThenBy(item => System.IO.Path.GetFileName(item.Path), comparer)
             .ThenBy(item => item.Path, comparer).ToList();
     }
 

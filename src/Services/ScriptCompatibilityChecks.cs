@@ -87,9 +87,9 @@ internal static class ScriptCompatibilityChecks
         {
             return VerificationFailure.At();
         }
-        Task invalid = engine.RunAsync("waitforre /(a+)+$/\nexit");
+        Task catastrophic = engine.RunAsync("waitforre /(a+)+$/\nexit");
         engine.Feed(new string('a', 20 * 1000) + "!");
-        await invalid.WaitAsync(TimeSpan.FromSeconds(3));
+        await catastrophic.WaitAsync(TimeSpan.FromSeconds(3));
         return engine.Status.StartsWith("Error:") && !engine.IsRunning || VerificationFailure.At();
     }
 }

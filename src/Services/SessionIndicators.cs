@@ -148,13 +148,13 @@ namespace Legend.Native.Services {
                         }
                     } else if (match.Groups["wizard"].Success) {
                         if (match.Groups["handcode"].Success) {
-                            var article = string.Join(" ", new[] { "article", "description", "noun" }
+                            var item = string.Join(" ", new[] { "article", "description", "noun" }
                                 .Select(field => match.Groups[field].Value.Trim())
                                 .Where(field => field.Length > 0));
                             var left = match.Groups["handcode"].Value == "l";
                             var alreadyGmcp = left ? _gmcpLeftHand : _gmcpRightHand;
                             if (!alreadyGmcp) {
-                                SetHand(left ? "left" : "right", article);
+                                SetHand(left ? "left" : "right", item);
                             }
                         } else if (ParseNumber(match.Groups["stamp"].Value, out var stamp)) {
                             var timecode = match.Groups["timecode"].Value;

@@ -24,21 +24,20 @@ namespace Legend.Native.Services {
                 if (!string.IsNullOrWhiteSpace(directory)) {
                     Directory.CreateDirectory(directory);
                 }
-                var stream = new StreamWriter(full, append: true) { AutoFlush = true };
+                var writer = new StreamWriter(full, append: true) { AutoFlush = true };
                 try {
-                    stream.WriteLine($"=== Legend log started {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} — {world} ===");
+                    writer.WriteLine($"=== Legend log started {DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz} — {world} ===");
                 } catch {
-                    try { stream.Dispose(); } catch (IOException) { }
+                    try { writer.Dispose(); } catch (IOException) { }
                     throw;
                 }
-                _writer = stream;
+                _writer = writer;
             }
         }
 
         public void WriteText(string text) => Write(writer => {
             // The parser keeps ANSI state across arbitrary transport chunks.
-            var plain = string.Concat(_plain.Parse(text).Select(span => span.Text));
-            writer.Write(plain);
+            writer.Write(string.Concat(_plain.Parse(text).Select(span => span.Text)));
         });
 
         public void WriteEvent(string message) => Write(writer =>

@@ -39,32 +39,32 @@ internal static class StatusProtocolChecks
             }
         }
 
-        var changes = new SessionIndicators();
-        var changed = 0;
-        changes.Changed += () => changed++;
-        var label = Packet("GHPN");
-        foreach (var c in label) changes.FeedText(c.ToString());
-        if (changes.Statuses != (CharacterStatus.Kneeling | CharacterStatus.Hidden | CharacterStatus.Grouped) || changed != 1) return VerificationFailure.At();
+        var indicators = new SessionIndicators();
+        var changeCount = 0;
+        indicators.Changed += () => changeCount++;
+        var packet = Packet("GHPN");
+        foreach (var c in packet) indicators.FeedText(c.ToString());
+        if (indicators.Statuses != (CharacterStatus.Kneeling | CharacterStatus.Hidden | CharacterStatus.Grouped) || changeCount != 1) return VerificationFailure.At();
         // A bounded safety check must neither mistake ordinary text for a label
         // nor allow unfinished label data to swallow later game text.
-        changes.FeedText("unrelated text\r\n" + Packet("GHPN"));
-        if (changed != 1) return VerificationFailure.At();
-        changes.FeedText("\u001CGSPB");
-        if (changed != 1) return VerificationFailure.At();
-        changes.FeedText("\r\n");
-        if (changes.Statuses != CharacterStatus.Dead) return VerificationFailure.At();
-        changes.FeedText("\u001CGSP" + "\u001CGSj" + "A".PadRight(20));
-        if (changes.Statuses != CharacterStatus.None || changes.Exits != ExitDirection.North) return VerificationFailure.At();
-        changes.Reset();
-        changes.FeedText("\u001CGSp" + "NO".PadRight(30));
-        if (changes.HasStatusData) return VerificationFailure.At();
+        indicators.FeedText("unrelated text\r\n" + Packet("GHPN"));
+        if (changeCount != 1) return VerificationFailure.At();
+        indicators.FeedText("\u001CGSPB");
+        if (changeCount != 1) return VerificationFailure.At();
+        indicators.FeedText("\r\n");
+        if (indicators.Statuses != CharacterStatus.Dead) return VerificationFailure.At();
+        indicators.FeedText("\u001CGSP" + "\u001CGSj" + "A".PadRight(20));
+        if (indicators.Statuses != CharacterStatus.None || indicators.Exits != ExitDirection.North) return VerificationFailure.At();
+        indicators.Reset();
+        indicators.FeedText("\u001CGSp" + "NO".PadRight(30));
+        if (indicators.HasStatusData) return VerificationFailure.At();
 
         var hidden = "Before\r\n" + Packet("GHI") + "\r\n\u001CGSP\r\nAfter\r\n";
-        foreach (var wiz in new[] { true, false })
+        foreach (var winMoo in new[] { true, false })
         {
             for (var split = 0; split <= hidden.Length; split++)
             {
-                var filter = new WizardTagFilter(wiz);
+                var filter = new WizardTagFilter(winMoo);
                 if (filter.Process(hidden[..split]) + filter.Process(hidden[split..]) != "Before\r\nAfter\r\n") return VerificationFailure.At();
             }
         }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using static Legend.Native.Services.TelnetParser;
 
 namespace Legend.Native.Services;
 
@@ -37,22 +38,22 @@ internal static class TelnetNegotiationChecks
                 return all;
             }
 
-            await stream.WriteAsync((byte[])[255, 253, 31, 255, 253, 31, 255, 251, 201, 255, 251, 201], timeout.Token);
+            await stream.WriteAsync((byte[])[Iac, Do, NegotiateAboutWindowSize, Iac, Do, NegotiateAboutWindowSize, Iac, Will, Gmcp, Iac, Will, Gmcp], timeout.Token);
             var initial = await ReadAsync(2, 3);
-            if (initial.Negotiations.Count != 2 || initial.Subnegotiations.Count != 3 || !initial.Negotiations.Contains(new(251, 31)) || !initial.Negotiations.Contains(new(253, 201))) return VerificationFailure.At();
-            if (!initial.Subnegotiations.Single(sub => sub.Option == 31).Data.SequenceEqual((byte[])[0, 120, 0, 40])) return VerificationFailure.At();
+            if (initial.Negotiations.Count != 2 || initial.Subnegotiations.Count != 3 || !initial.Negotiations.Contains(new(Will, NegotiateAboutWindowSize)) || !initial.Negotiations.Contains(new(Do, Gmcp))) return VerificationFailure.At();
+            if (!initial.Subnegotiations.Single(sub => sub.Option == NegotiateAboutWindowSize).Data.SequenceEqual((byte[])[0, 120, 0, 40])) return VerificationFailure.At();
             if (initial.Subnegotiations.Count(sub => Encoding.UTF8.GetString(sub.Data).StartsWith("Core.Hello ")) != 1) return VerificationFailure.At();
             await Task.Delay(30);
             if (client.Available != 0) return VerificationFailure.At();
 
-            await stream.WriteAsync((byte[])[255, 254, 31, 255, 252, 201], timeout.Token);
+            await stream.WriteAsync((byte[])[Iac, Dont, NegotiateAboutWindowSize, Iac, Wont, Gmcp], timeout.Token);
             var response = await ReadAsync(2, 0);
-            if (!response.Negotiations.Contains(new(252, 31)) || !response.Negotiations.Contains(new(254, 201))) return VerificationFailure.At();
+            if (!response.Negotiations.Contains(new(Wont, NegotiateAboutWindowSize)) || !response.Negotiations.Contains(new(Dont, Gmcp))) return VerificationFailure.At();
             await session.SendWindowSizeAsync(100, 30);
             await session.SendGmcpAsync("Core.Ping");
             await Task.Delay(30);
             if (client.Available != 0) return VerificationFailure.At();
-            await stream.WriteAsync((byte[])[255, 253, 31], timeout.Token);
+            await stream.WriteAsync((byte[])[Iac, Do, NegotiateAboutWindowSize], timeout.Token);
             var resized = await ReadAsync(1, 1);
             if (!resized.Subnegotiations.Single().Data.SequenceEqual((byte[])[0, 100, 0, 30])) return VerificationFailure.At();
 

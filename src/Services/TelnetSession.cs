@@ -73,7 +73,7 @@ public sealed class TelnetSession : IAsyncDisposable
         await _client.ConnectAsync(host, port, _cts.Token);
         _stream = _client.GetStream(); _connected = true;
         StateChanged?.Invoke("Connected");
-        _readTask = _ReadLoop(_stream, _cts.Token);
+        _readTask = ReadLoopAsync(_stream, _cts.Token);
     }
     public async Task SendLineAsync(string text, bool rememberForRepeat = false) =>
         await SendCommandsAsync([text], rememberForRepeat);
@@ -144,7 +144,7 @@ public sealed class TelnetSession : IAsyncDisposable
             await SendSubnegotiation(Ttype, [TtypeIs, .. Encoding.ASCII.GetBytes("LEGEND")]);
     }
 
-    private async Task _ReadLoop(NetworkStream stream, CancellationToken token)
+    private async Task ReadLoopAsync(NetworkStream stream, CancellationToken token)
     {
         var buffer = new byte[16 * 1024];
         try

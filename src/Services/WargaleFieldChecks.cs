@@ -674,12 +674,12 @@ internal static class WargaleFieldChecks
 
     internal static async Task<bool> Run()
     {
-        bool pureOk = Pure();
-        if (pureOk) pureOk = await FeatureRendering();
-        if (pureOk) pureOk = await CompactControls();
-        if (pureOk) pureOk = await ResourceLayout();
-        if (pureOk) pureOk = await MapHoverLayout();
-        if (!pureOk) return VerificationFailure.At();
+        bool passed = Pure();
+        if (passed) passed = await FeatureRendering();
+        if (passed) passed = await CompactControls();
+        if (passed) passed = await ResourceLayout();
+        if (passed) passed = await MapHoverLayout();
+        if (!passed) return VerificationFailure.At();
 
         var state = Sample();
         var map = new WargaleMapPane(state);
@@ -704,11 +704,11 @@ internal static class WargaleFieldChecks
         grid.ColumnDefinitions.Add(new ColumnDefinition());
         grid.RowDefinitions.Add(new RowDefinition());
         grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(.7, GridUnitType.Star) });
-        pane(grid, "Field map", map, 0, 0, 2);
-        pane(grid, "Local resources", resources, 1, 0);
-        pane(grid, "Nearby storage", storage, 2, 0);
-        pane(grid, "Weather", weather, 1, 1);
-        pane(grid, "Worlds", worlds, 2, 1);
+        AddPane(grid, "Field map", map, 0, 0, 2);
+        AddPane(grid, "Local resources", resources, 1, 0);
+        AddPane(grid, "Nearby storage", storage, 2, 0);
+        AddPane(grid, "Weather", weather, 1, 1);
+        AddPane(grid, "Worlds", worlds, 2, 1);
         var window = new Window
         {
             Title = "Wargale field controls verification",
@@ -800,7 +800,7 @@ internal static class WargaleFieldChecks
         element.UpdateLayout();
     }
 
-    private static void pane(Grid grid, string title, UIElement content,
+    private static void AddPane(Grid grid, string title, UIElement content,
         int column, int row, int span = 1)
     {
         var panel = new DockPanel { Margin = new Thickness(5) };

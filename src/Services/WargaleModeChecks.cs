@@ -179,22 +179,22 @@ internal static class WargaleModeChecks
             return false;
         }
 
-        var shared = new SessionIndicators(null);
-        shared.FeedGmcp("Char.Status", """
+        var indicators = new SessionIndicators(null);
+        indicators.FeedGmcp("Char.Status", """
             {"conditions":["incapacitated","resting","slowed","injured","performing","hidden"]}
             """);
-        if (!shared.Statuses.HasFlag(CharacterStatus.Hidden | CharacterStatus.Incapacitated | CharacterStatus.Performing))
+        if (!indicators.Statuses.HasFlag(CharacterStatus.Hidden | CharacterStatus.Incapacitated | CharacterStatus.Performing))
         {
             return false;
         }
 
-        shared.FeedText("\u001CGSP" + new string(' ', 30));
-        if (!shared.Statuses.HasFlag(CharacterStatus.Incapacitated)) return false;
-        shared.FeedGmcp("Char.Status", """{"conditions":[]}""");
-        if (shared.Statuses != CharacterStatus.None) return false;
-        shared.Reset();
-        shared.FeedText("\u001CGSP" + "B".PadRight(30));
-        if (shared.Statuses != CharacterStatus.Dead) return false;
+        indicators.FeedText("\u001CGSP" + new string(' ', 30));
+        if (!indicators.Statuses.HasFlag(CharacterStatus.Incapacitated)) return false;
+        indicators.FeedGmcp("Char.Status", """{"conditions":[]}""");
+        if (indicators.Statuses != CharacterStatus.None) return false;
+        indicators.Reset();
+        indicators.FeedText("\u001CGSP" + "B".PadRight(30));
+        if (indicators.Statuses != CharacterStatus.Dead) return false;
         return true;
     }
 
@@ -438,9 +438,9 @@ internal static class WargaleModeChecks
                 ThemeService.Apply(new LegendSettings { NightMode = nightMode, TerminalTextColor = "#809090" });
                 game.UpdateLayout();
                 var terminalBrush = ((Control)game.FindName("Output")).Foreground;
-                var location = (TextBlock)game.FindName("HeaderWorldName");
+                var worldName = (TextBlock)game.FindName("HeaderWorldName");
                 if (!ReferenceEquals(terminalBrush, Application.Current.Resources["TerminalText"]) ||
-                    ((SolidColorBrush)location.Foreground).Color != ((SolidColorBrush)WargaleAppearance.Accent(nightMode)).Color)
+                    ((SolidColorBrush)worldName.Foreground).Color != ((SolidColorBrush)WargaleAppearance.Accent(nightMode)).Color)
                 {
                     return VerificationFailure.At();
                 }
