@@ -39,25 +39,25 @@ internal static class StatusProtocolChecks
             }
         }
 
-        var indicators = new SessionIndicators();
+        var observed = new SessionIndicators();
         var changeCount = 0;
-        indicators.Changed += () => changeCount++;
+        observed.Changed += () => changeCount++;
         var packet = Packet("GHPN");
-        foreach (var c in packet) indicators.FeedText(c.ToString());
-        if (indicators.Statuses != (CharacterStatus.Kneeling | CharacterStatus.Hidden | CharacterStatus.Grouped) || changeCount != 1) return VerificationFailure.At();
+        foreach (var c in packet) observed.FeedText(c.ToString());
+        if (observed.Statuses != (CharacterStatus.Kneeling | CharacterStatus.Hidden | CharacterStatus.Grouped) || changeCount != 1) return VerificationFailure.At();
         // A bounded safety check must neither mistake ordinary text for a label
         // nor allow unfinished label data to swallow later game text.
-        indicators.FeedText("unrelated text\r\n" + Packet("GHPN"));
+        observed.FeedText("unrelated text\r\n" + Packet("GHPN"));
         if (changeCount != 1) return VerificationFailure.At();
-        indicators.FeedText("\u001CGSPB");
+        observed.FeedText("\u001CGSPB");
         if (changeCount != 1) return VerificationFailure.At();
-        indicators.FeedText("\r\n");
-        if (indicators.Statuses != CharacterStatus.Dead) return VerificationFailure.At();
-        indicators.FeedText("\u001CGSP" + "\u001CGSj" + "A".PadRight(20));
-        if (indicators.Statuses != CharacterStatus.None || indicators.Exits != ExitDirection.North) return VerificationFailure.At();
-        indicators.Reset();
-        indicators.FeedText("\u001CGSp" + "NO".PadRight(30));
-        if (indicators.HasStatusData) return VerificationFailure.At();
+        observed.FeedText("\r\n");
+        if (observed.Statuses != CharacterStatus.Dead) return VerificationFailure.At();
+        observed.FeedText("\u001CGSP" + "\u001CGSj" + "A".PadRight(20));
+        if (observed.Statuses != CharacterStatus.None || observed.Exits != ExitDirection.North) return VerificationFailure.At();
+        observed.Reset();
+        observed.FeedText("\u001CGSp" + "NO".PadRight(30));
+        if (observed.HasStatusData) return VerificationFailure.At();
 
         var hidden = "Before\r\n" + Packet("GHI") + "\r\n\u001CGSP\r\nAfter\r\n";
         foreach (var winMoo in new[] { true, false })
