@@ -42,7 +42,7 @@ internal static class MacroKeyChecks
             if (MacroKeys.FromKey(key, ModifierKeys.None) is not null || MacroKeys.FromKey(key, ModifierKeys.Shift) is not null)
                 return VerificationFailure.At();
         }
-        foreach (var key in Enumerable.Range(90, 12).Select(n => (Key)n))
+        foreach (var key in Enumerable.Range((int)Key.F1, 12).Select(n => (Key)n))
             foreach (var modifier in new[] { ModifierKeys.None, ModifierKeys.Alt, ModifierKeys.Shift, ModifierKeys.Control })
                 if (!ids.Add(MacroKeys.FromKey(key, modifier))) return VerificationFailure.At();
         foreach (var key in MacroKeys.Numpad)
@@ -107,8 +107,7 @@ internal static class MacroKeyChecks
                 !prompts.SequenceEqual([1, 2]))
                 return VerificationFailure.At();
             game.MacroQuestionForVerification = (_, n, _) => n == 1 ? "first answer" : null;
-            var blocked = reader.ReadLineAsync(timeout.Token);
-            var blockedTask = blocked.AsTask();
+            var blockedTask = reader.ReadLineAsync(timeout.Token).AsTask();
             await game.InvokeMacroAsync("Alt+P");
             await Task.Delay(30);
             if (blockedTask.IsCompleted || input.Text != "take  from my backpack")
@@ -116,8 +115,7 @@ internal static class MacroKeyChecks
             await game.InvokeMacroAsync("Shift+F12");
             if (await blockedTask != "look" || await reader.ReadLineAsync(timeout.Token) != "inventory")
                 return VerificationFailure.At();
-            var stopped = reader.ReadLineAsync(timeout.Token);
-            var stoppedTask = stopped.AsTask();
+            var stoppedTask = reader.ReadLineAsync(timeout.Token).AsTask();
             await game.InvokeMacroAsync("F12", true);
             await Task.Delay(30);
             if (stoppedTask.IsCompleted) return VerificationFailure.At();
@@ -157,8 +155,7 @@ internal static class MacroKeyChecks
             store.MacroKeysProtected[profile.Id.ToString()] = originalBindings;
 
             game.MacroQuestionForVerification = (_, n, _) => n == 1 ? "sword\nquit" : "backpack";
-            var squashed = reader.ReadLineAsync(timeout.Token);
-            var squashedTask = squashed.AsTask();
+            var squashedTask = reader.ReadLineAsync(timeout.Token).AsTask();
             await game.InvokeMacroAsync("Alt+P");
             await Task.Delay(30);
             if (squashedTask.IsCompleted)

@@ -159,9 +159,9 @@ internal static class ManagerPersistenceChecks
             await PumpAsync();
             manager.Close();
             manager = null;
-            WindowLayout? wide = copy.ConnectionManagerLayout;
-            if (wide is null || !wide.IsMaximized ||
-                Math.Abs(wide.Width - width) > 1 || Math.Abs(wide.Height - height) > 1)
+            WindowLayout? maximizedLayout = copy.ConnectionManagerLayout;
+            if (maximizedLayout is null || !maximizedLayout.IsMaximized ||
+                Math.Abs(maximizedLayout.Width - width) > 1 || Math.Abs(maximizedLayout.Height - height) > 1)
             {
                 return VerificationFailure.At();
             }

@@ -66,10 +66,10 @@ internal static class MaravillaAppearance
         Brush? overlay = null)
     {
         DrawingGroup composite = new();
-        Rect composite2 = new(new Point(), size);
+        Rect bounds = new(new Point(), size);
         using (DrawingContext context = composite.Open())
         {
-            context.DrawRectangle(baseBrush, null, composite2);
+            context.DrawRectangle(baseBrush, null, bounds);
             if (opacity > 0 && Artwork.Value is { } bitmap)
             {
                 context.PushOpacity(opacity);
@@ -77,10 +77,10 @@ internal static class MaravillaAppearance
                 {
                     Stretch = Stretch.UniformToFill,
                 };
-                context.DrawRectangle(image, null, composite2);
+                context.DrawRectangle(image, null, bounds);
                 context.Pop();
             }
-            if (overlay is not null) context.DrawRectangle(overlay, null, composite2);
+            if (overlay is not null) context.DrawRectangle(overlay, null, bounds);
         }
         DrawingBrush brush = new(composite)
         {

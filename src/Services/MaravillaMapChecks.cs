@@ -28,7 +28,7 @@ internal static class MaravillaMapChecks
 
         var protocol = new MaravillaMapProtocol { Atlas = atlas };
         (string?, string?, bool)? reported = null;
-        protocol.Location += (where, key, unknown) => reported = (where, key, unknown);
+        protocol.Location += (areaKey, placeKey, unknown) => reported = (areaKey, placeKey, unknown);
         var reply = $"Before\r\n[MAP LOCATION {area.Key} {place.Key}]\r\nAfter\r\n";
         if (protocol.Process(reply) != reply || reported is not null) return VerificationFailure.At();
         protocol.Enabled = true;
@@ -48,10 +48,10 @@ internal static class MaravillaMapChecks
             using var peer = await accepting;
             var stream = peer.GetStream();
             using var reader = new StreamReader(stream, leaveOpen: true);
-            await stream.WriteAsync(new byte[] { 255, 251, 70 }, timeout.Token);
+            await stream.WriteAsync(new byte[] { TelnetParser.Iac, TelnetParser.Will, 70 }, timeout.Token);
             var agreed = new byte[3];
             await stream.ReadExactlyAsync(agreed, timeout.Token);
-            byte[] identity = [255, 250, 70, .. "\u0001NAME\u0002Maravilla\u0001HOSTNAME\u0002mo.rpgn.games"u8, 255, 240];
+            byte[] identity = [TelnetParser.Iac, TelnetParser.Sb, 70, .. "\u0001NAME\u0002Maravilla\u0001HOSTNAME\u0002mo.rpgn.games"u8, TelnetParser.Iac, TelnetParser.Se];
             await stream.WriteAsync(identity, timeout.Token);
             await Until(() => game.MaravillaDetected);
             game.ShowMap();

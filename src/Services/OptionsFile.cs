@@ -12,8 +12,7 @@ public sealed class OptionsFile
 
     public static LegendSettings Copy(LegendSettings settings)
     {
-        var json = JsonSerializer.Serialize(settings);
-        return JsonSerializer.Deserialize<LegendSettings>(json)!;
+        return JsonSerializer.Deserialize<LegendSettings>(JsonSerializer.Serialize(settings))!;
     }
     public static string Export(LegendSettings settings)
     {

@@ -25,17 +25,17 @@ internal static class OptionsLayoutChecks
             "{\"Format\":\"Legend.Options\",\"Settings\":null}" })
             try { OptionsFile.Import(invalid); return VerificationFailure.At(); } catch { }
         // Options must not touch the profile / command history collections.
-        var service = new AppStore();
+        var store = new AppStore();
         var originalSettings = ThemeService.CurrentSettings;
-        service.Profiles.Add(new ConnectionProfile { Name = "Do not export me", Host = "private.example" });
-        service.HistoryFor(service.Profiles[0].Id).Add("secret history");
-        service.MacroKeysProtected[service.Profiles[0].Id.ToString()] = new() { ["F1"] = "unreadable" };
-        var originalStore = JsonSerializer.Serialize(service.Settings);
-        var options = new OptionsWindow(service) { ShowActivated = false, Opacity = 0 };
+        store.Profiles.Add(new ConnectionProfile { Name = "Do not export me", Host = "private.example" });
+        store.HistoryFor(store.Profiles[0].Id).Add("secret history");
+        store.MacroKeysProtected[store.Profiles[0].Id.ToString()] = new() { ["F1"] = "unreadable" };
+        var originalSettingsJson = JsonSerializer.Serialize(store.Settings);
+        var options = new OptionsWindow(store) { ShowActivated = false, Opacity = 0 };
         try
         {
             options.Show(); options.ImportOptionsText(json);
-            if (JsonSerializer.Serialize(service.Settings) != originalStore || options.ExportOptionsText().Contains("secret") || options.ExportOptionsText().Contains("private.example")) return VerificationFailure.At();
+            if (JsonSerializer.Serialize(store.Settings) != originalSettingsJson || options.ExportOptionsText().Contains("secret") || options.ExportOptionsText().Contains("private.example")) return VerificationFailure.At();
             if (((TextBox)options.FindName("ScriptPrefixBox")).Text != "!") return VerificationFailure.At();
             if (((TextBox)options.FindName("RestCommandBox")).Text != "SIT" || ((TextBox)options.FindName("RestIntervalBox")).Text != "7" ||
                 ((CheckBox)options.FindName("StopScriptsWithEscapeBox")).IsChecked != false || ((CheckBox)options.FindName("ResumeLiveOutputOnCommandBox")).IsChecked != false ||
@@ -43,14 +43,14 @@ internal static class OptionsLayoutChecks
             if (((ComboBox)options.FindName("DisconnectActionBox")).SelectedIndex != 1) return VerificationFailure.At();
             options.UpdateLayout(); FloatingControlChecks.Render((FrameworkElement)options.Content, "options-transfer");
             options.Close();
-            if (JsonSerializer.Serialize(service.Settings) != originalStore) return VerificationFailure.At();  // Cancel never writes.
-            options = new OptionsWindow(service) { ShowActivated = false, Opacity = 0 };
+            if (JsonSerializer.Serialize(store.Settings) != originalSettingsJson) return VerificationFailure.At();  // Cancel never writes.
+            options = new OptionsWindow(store) { ShowActivated = false, Opacity = 0 };
             options.Dispatcher.BeginInvoke(() => { options.ImportOptionsText(json); ((Button)options.FindName("SaveOptionsButton")).RaiseEvent(new(System.Windows.Controls.Primitives.ButtonBase.ClickEvent)); });
-            if (options.ShowDialog() != true || service.Settings.FontSize != 21 || service.Settings.AutoFocusCommand || service.Settings.TerminalTextColor != "#E8E5DA" ||
-                service.Settings.StopScriptsWithEscape || service.Settings.ResumeLiveOutputOnCommand || service.Settings.EnableTimerCommand || service.Settings.RestCommand != "SIT" || service.Settings.RestIntervalMinutes != 7 ||
-                service.Profiles.Count != 1 || service.Histories.Count != 1 || service.MacroKeysProtected.Count != 1) return VerificationFailure.At();
-            if (!service.Settings.CloseWindowOnDisconnect ||
-                !JsonSerializer.Deserialize<AppStore>(JsonSerializer.Serialize(service))!.Settings.CloseWindowOnDisconnect) return VerificationFailure.At();
+            if (options.ShowDialog() != true || store.Settings.FontSize != 21 || store.Settings.AutoFocusCommand || store.Settings.TerminalTextColor != "#E8E5DA" ||
+                store.Settings.StopScriptsWithEscape || store.Settings.ResumeLiveOutputOnCommand || store.Settings.EnableTimerCommand || store.Settings.RestCommand != "SIT" || store.Settings.RestIntervalMinutes != 7 ||
+                store.Profiles.Count != 1 || store.Histories.Count != 1 || store.MacroKeysProtected.Count != 1) return VerificationFailure.At();
+            if (!store.Settings.CloseWindowOnDisconnect ||
+                !JsonSerializer.Deserialize<AppStore>(JsonSerializer.Serialize(store))!.Settings.CloseWindowOnDisconnect) return VerificationFailure.At();
         }
         finally { options.Close(); ThemeService.Apply(originalSettings); }
         return CheckLayouts();
@@ -58,11 +58,11 @@ internal static class OptionsLayoutChecks
 
     private static bool CheckLayouts()
     {
-        var service = new AppStore();
+        var store = new AppStore();
         var profileA = new ConnectionProfile { Name = "Layout world A" };
         var profileB = new ConnectionProfile { Name = "Different server B" };
-        var sessionA = new SessionWindow(profileA, service) { ShowActivated = false, Opacity = 0 };
-        var sessionB = new SessionWindow(profileB, service) { ShowActivated = false, Opacity = 0 };
+        var sessionA = new SessionWindow(profileA, store) { ShowActivated = false, Opacity = 0 };
+        var sessionB = new SessionWindow(profileB, store) { ShowActivated = false, Opacity = 0 };
         try
         {
             sessionA.Show(); sessionB.Show();
@@ -75,10 +75,10 @@ internal static class OptionsLayoutChecks
             Canvas.SetZIndex(sessionA.FloatingControls["room"], 37);
             var saved = sessionA.CaptureSavedLayout();
             SessionWindow.ValidateSavedLayout(saved);
-            service.SavedLayouts["Shared reading"] = saved;
+            store.SavedLayouts["Shared reading"] = saved;
             var saveSnapshot = JsonSerializer.Serialize(saved);
             var controlSnapshot = JsonSerializer.Serialize(sessionA.CaptureSavedLayout());
-            var storeSnapshot = JsonSerializer.Deserialize<AppStore>(JsonSerializer.Serialize(service))!;
+            var storeSnapshot = JsonSerializer.Deserialize<AppStore>(JsonSerializer.Serialize(store))!;
             // Another connection on a different server explicitly applies the shared arrangement without taking on the first window's profile.
             sessionB.ApplySavedLayout(storeSnapshot.SavedLayouts["Shared reading"]);
             sessionB.UpdateLayout();
@@ -89,12 +89,12 @@ internal static class OptionsLayoutChecks
                 Canvas.GetZIndex(sessionB.FloatingControls["room"]) != 37) return VerificationFailure.At();
             if (JsonSerializer.Serialize(saved) != saveSnapshot || JsonSerializer.Serialize(sessionA.CaptureSavedLayout()) != controlSnapshot ||
                 sessionB.Title.Contains(profileA.Name)) return VerificationFailure.At();
-            var layoutManager = new WindowLayoutsWindow(sessionB, service) { ShowActivated = false, Opacity = 0 };
+            var layoutManager = new WindowLayoutsWindow(sessionB, store) { ShowActivated = false, Opacity = 0 };
             layoutManager.Show(); layoutManager.UpdateLayout(); FloatingControlChecks.Render((FrameworkElement)layoutManager.Content, "saved-layouts"); layoutManager.Close();
 
             // A newly opened window uses the built-in arrangement, with the room panel in front of the vitals panel.
             sessionB.Close();
-            sessionB = new SessionWindow(profileB, service) { ShowActivated = false, Opacity = 0 };
+            sessionB = new SessionWindow(profileB, store) { ShowActivated = false, Opacity = 0 };
             sessionB.Show(); sessionB.UpdateLayout();
             if (sessionB.FloatingControls["compass"].Visibility != Visibility.Collapsed || !sessionB.FloatingControls.ContainsKey("room") ||
                 !sessionB.FloatingControls.ContainsKey("vitals")) return VerificationFailure.At();

@@ -48,11 +48,11 @@ internal static class PbrCommunicatorChecks
             var pane = game.Communicator!;
             if (!panel.IsVisible || panel.CanSoftSnap || !game.ProtectCommandFocus(pane.Output))
                 return VerificationFailure.At();
-            var initialRun = pane.Output.Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<Run>())
+            var initialText = pane.Output.Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<Run>())
                 .Where(run => run.Foreground is SolidColorBrush { Color: var color }
                               && color == (Color)ColorConverter.ConvertFromString("#69B5B2"))
                 .Select(run => run.Text);
-            if (string.Concat(initialRun) != "[PBR Channel 1] Marina Smith transmits, \"Hello there.\"")
+            if (string.Concat(initialText) != "[PBR Channel 1] Marina Smith transmits, \"Hello there.\"")
                 return VerificationFailure.At();
             // Manual panel geometry persists, and a closed panel still collects messages.
             panel.SetBounds(new(420, 60, 530, 440));
@@ -102,8 +102,7 @@ internal static class PbrCommunicatorChecks
                     || !Text(pane.Output).Contains("secret transmission")
                     || !File.ReadAllText(logPath).Contains("secret transmission"))
                     return VerificationFailure.At();
-                var ordinary = game.FindName("Output");
-                var echoedRun = ((RichTextBox)ordinary).Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<Run>()).First(run => run.Text.Contains("After the radio"));
+                var echoedRun = ((RichTextBox)game.FindName("Output")).Document.Blocks.OfType<Paragraph>().SelectMany(p => p.Inlines.OfType<Run>()).First(run => run.Text.Contains("After the radio"));
                 if (echoedRun.Foreground is not SolidColorBrush { Color: var live } || live != (Color)ColorConverter.ConvertFromString("#D76C6C"))
                     return VerificationFailure.At();
             }
@@ -154,7 +153,7 @@ internal static class PbrCommunicatorChecks
             pane = game.Communicator;
             for (int i = 0; i < 1005; i++)
                 pane.Append(new AnsiSpan($"[PBR Channel 1] message {i}\n", null, false, WizardHighlight.None, null));
-            if (pane.Output.Document.Blocks.Count > 1000 || Text(pane.Output).Contains("message 0\r\n")
+            if (pane.Output.Document.Blocks.Count > ChannelMessagePane.MaxLines || Text(pane.Output).Contains("message 0\r\n")
                 || !Text(pane.Output).Contains("message 1004"))
                 return VerificationFailure.At();
             await Settle();
@@ -258,11 +257,11 @@ internal static class PbrCommunicatorChecks
             await game.ConnectAsync();
             using var peer = await accepting;
             var stream = peer.GetStream();
-            await stream.WriteAsync(new byte[] { 255, 251, 70 }, timeout.Token);
+            await stream.WriteAsync(new byte[] { TelnetParser.Iac, TelnetParser.Will, 70 }, timeout.Token);
             var response = new byte[3];
             await stream.ReadExactlyAsync(response, timeout.Token);
-            var hostname = "\u0001NAME\u0002Maravilla\u0001HOSTNAME\u0002mo.rpgn.games"u8.ToArray();
-            await stream.WriteAsync(new byte[] { 255, 250, 70 }.Concat(hostname).Concat(new byte[] { 255, 240 }).ToArray(), timeout.Token);
+            var identity = "\u0001NAME\u0002Maravilla\u0001HOSTNAME\u0002mo.rpgn.games"u8.ToArray();
+            await stream.WriteAsync(new byte[] { TelnetParser.Iac, TelnetParser.Sb, 70 }.Concat(identity).Concat(new byte[] { TelnetParser.Iac, TelnetParser.Se }).ToArray(), timeout.Token);
             await Until(() => game.MaravillaDetected);
 
             // A header split across network writes still reaches the communicator without opening a panel.

@@ -12,9 +12,9 @@ internal static class ProtocolBoundsChecks
     public static bool Run()
     {
         var telnet = new TelnetParser();
-        var oversized = telnet.Process([255, 250, 201, .. new byte[TelnetParser.MaximumSubnegotiationBytes + 1]]);
+        var oversized = telnet.Process([TelnetParser.Iac, TelnetParser.Sb, TelnetParser.Gmcp, .. new byte[TelnetParser.MaximumSubnegotiationBytes + 1]]);
         if (oversized.Subnegotiations.Count != 0 || telnet.BufferedSubnegotiationBytes != 0) return VerificationFailure.At();
-        var after = telnet.Process([255, 240, (byte)'o', (byte)'k', 255, 250, 70, 1, (byte)'A', 2, (byte)'B', 255, 240]);
+        var after = telnet.Process([TelnetParser.Iac, TelnetParser.Se, (byte)'o', (byte)'k', TelnetParser.Iac, TelnetParser.Sb, 70, 1, (byte)'A', 2, (byte)'B', TelnetParser.Iac, TelnetParser.Se]);
         if (after.Subnegotiations.Count != 1 || Encoding.ASCII.GetString([.. after.Text]) != "ok") return VerificationFailure.At();
 
         var table = string.Concat(Enumerable.Range(0, 100).Select(index => $"\u0001K{index}\u0002V"));

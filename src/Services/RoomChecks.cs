@@ -12,19 +12,19 @@ internal static class RoomChecks
 {
     public static async Task<bool> Run()
     {
-        string ansi = "Elsewhere\r\n\u001CGSo\r\nThe Lantern Hall\u001CGSp\r\n\r\n\u001CGSH\r\nWarm light pools beneath the arches.\r\n" +
+        string wizardText = "Elsewhere\r\n\u001CGSo\r\nThe Lantern Hall\u001CGSp\r\n\r\n\u001CGSH\r\nWarm light pools beneath the arches.\r\n" +
             "\r\nYou see \u001CGSN\r\na red dragon\u001CGSO\r\n near a door.\u001CGSI\r\nOutside capture.";
-        for (int split = 0; split <= ansi.Length; split++)
+        for (int split = 0; split <= wizardText.Length; split++)
         {
             var fragmented = new RoomTracker(winMoo: true);
-            fragmented.FeedText(ansi[..split]);
-            fragmented.FeedText(ansi[split..]);
+            fragmented.FeedText(wizardText[..split]);
+            fragmented.FeedText(wizardText[split..]);
             if (!fragmented.HasRoom || fragmented.Title != "The Lantern Hall" ||
                 fragmented.Description != "Warm light pools beneath the arches.\n\nYou see a red dragon near a door.")
                 return VerificationFailure.At();
         }
         var oneCharacter = new RoomTracker(winMoo: true);
-        foreach (char ch in ansi)
+        foreach (char ch in wizardText)
             oneCharacter.FeedText(ch.ToString());
         if (oneCharacter.Description != "Warm light pools beneath the arches.\n\nYou see a red dragon near a door." ||
             !new AnsiParser().Parse(oneCharacter.StyledDescription).Any(span => span.Highlight == WizardHighlight.Monster && span.Text == "a red dragon"))
@@ -77,7 +77,7 @@ internal static class RoomChecks
             game.UpdateLayout();
             if (game.FloatingControls.ContainsKey("room"))
                 return VerificationFailure.At();
-            game.ReceiveGameText(ansi);
+            game.ReceiveGameText(wizardText);
             game.ShowRoom();
             await Settle(game);
             var panel = game.FloatingControls["room"];
