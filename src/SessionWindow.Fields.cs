@@ -66,7 +66,7 @@ public partial class SessionWindow
     private WargaleWeatherPane? _wargaleWeather;
     private WargaleWorldsPane? _wargaleWorlds;
     private bool _changingOutput, _commandFocusQueued, _followOutputQueued, _functionKeyBusy, _inputContextMenuOpen,
-        _keyboardNavigation, _mapLocationRequested, _mapRequestLocation, _mapRoomReady, _mapStopping, _maravillaDetected,
+        _keyboardNavigation, _mapLocationRequested, _mapLocationRequestPending, _mapRoomReady, _mapStopping, _maravillaDetected,
         _outputScrollIntent, _processingInputPaste, _restCommandSending, _restoreAfterMouseClick, _sendingCommand, _sessionClosing;
     private int _inputPasteRevision, _mapConnectionVersion, _mapRequestVersion, _outputScrollIntentVersion, _unreadOutputLines;
 

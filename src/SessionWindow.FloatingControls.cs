@@ -143,16 +143,16 @@ public partial class SessionWindow : Window
         Output.ContextMenu = _floating["output"].BuildMenu(true);
         AddControl("command", "Command", CommandFrame, new Size(280, 50));
         CommandBox.ContextMenu = _floating["command"].BuildMenu(false, CommandBox);
-        var legacyLayout = _store.WindowLayouts.TryGetValue(_profile.Id + ":floating:roundtime", out var old);
-        var legacyHands = _store.WindowLayouts.TryGetValue(_profile.Id + ":floating:hands", out var oldHands);
+        var hasOldRoundtime = _store.WindowLayouts.TryGetValue(_profile.Id + ":floating:roundtime", out var oldRoundtime);
+        _ = _store.WindowLayouts.TryGetValue(_profile.Id + ":floating:hands", out var oldHands);
         AddControl("roundtime", "RT", _gauge, new Size(104, 32));
         AddControl("hands", "Hands", HandsCard(), new Size(280, 32));
         AddControl("compass", "Compass", _compass, new Size(100, 80));
         AddControl("statuses", "Status", _statuses, new Size(150, 36));
-        if (legacyLayout && old != null && old.LayoutVersion is >= 2 and < 4 && oldHands != null &&
+        if (hasOldRoundtime && oldRoundtime != null && oldRoundtime.LayoutVersion is >= 2 and < 4 && oldHands != null &&
             oldHands.LayoutVersion is >= 2 and < 4 &&
-            Math.Abs(oldHands.Left - old.Left - old.Width - 6) <= 2 &&
-            Math.Abs(oldHands.Top - old.Top) <= 2)
+            Math.Abs(oldHands.Left - oldRoundtime.Left - oldRoundtime.Width - 6) <= 2 &&
+            Math.Abs(oldHands.Top - oldRoundtime.Top) <= 2)
         {
             var roundtime = _floating["roundtime"].Bounds;
             var hands = _floating["hands"].Bounds;
@@ -349,8 +349,8 @@ public partial class SessionWindow : Window
         _gaugeTimer.Stop();
         _gaugeTimer.Tick -= GaugeTick;
         _indicators.Changed -= RefreshIndicators;
-        _customTimerTick.Stop();
-        _customTimerTick.Tick -= CustomTimerTick;
+        _customTimer.Stop();
+        _customTimer.Tick -= CustomTimerTick;
         _customTimerClock.Reset();
         _customTimerRequest = null;
         foreach (var panel in _floating.Values) panel.Release();

@@ -19,13 +19,13 @@ public partial class SessionWindow
         int index = 0;
         foreach (var run in runs)
         {
-            int stop = 0;
-            while (stop < run.Text.Length)
+            int start = 0;
+            while (start < run.Text.Length)
             {
-                var rule = rules[index + stop];
-                int next = stop + 1;
+                var rule = rules[index + start];
+                int next = start + 1;
                 while (next < run.Text.Length && ReferenceEquals(rules[index + next], rule)) next++;
-                paragraph.Inlines.Add(ThemeRun(new Run(run.Text[stop..next])
+                paragraph.Inlines.Add(ThemeRun(new Run(run.Text[start..next])
                 {
                     Foreground = rule is null ? run.Foreground : BrushFrom(rule.Foreground),
                     Background = rule is null ? run.Background : BrushFrom(rule.Background),
@@ -33,7 +33,7 @@ public partial class SessionWindow
                     FontSize = run.FontSize,
                 }, rule is null ? run.GetValue(ColorResourceProperty) as string : null,
                    run.GetValue(WeightResourceProperty) as string));
-                stop = next;
+                start = next;
             }
             index += run.Text.Length;
         }

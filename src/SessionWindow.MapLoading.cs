@@ -101,7 +101,7 @@ public partial class SessionWindow
     {
         while (_session.IsConnected && _maravillaDetected && _mapRoomReady && MapOpen && !_mapStopping && _mapProtocol.Atlas != null)
         {
-            if (_mapLocationRequested && !_mapRequestLocation)
+            if (_mapLocationRequested && !_mapLocationRequestPending)
                 return;
 
             var requestVersion = _mapRequestVersion;
@@ -113,7 +113,7 @@ public partial class SessionWindow
                 return;
 
             var connectionVersion = _mapConnectionVersion;
-            _mapRequestLocation = false;
+            _mapLocationRequestPending = false;
             _mapLocationRequested = true;
             if (_mapPane?.CurrentLocation == null)
                 _mapPane?.SetNotice("Requesting your location from Maravilla…");

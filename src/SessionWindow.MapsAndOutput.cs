@@ -112,7 +112,7 @@ public partial class SessionWindow : Window
         if (!MapOpen)
         {
             // Cancel location requests while the panel is closed. The atlas remains cached.
-            _mapLocationRequested = _mapRequestLocation = false;
+            _mapLocationRequested = _mapLocationRequestPending = false;
             _mapRequestVersion++;
             _mapLoadCancellation?.Cancel();
             var flushedMap = _mapProtocol.Flush();
@@ -144,7 +144,7 @@ public partial class SessionWindow : Window
     private void RequestMapLocation()
     {
         if (!_mapRoomReady || !_session.IsConnected || !_maravillaDetected) return;
-        _mapRequestLocation = true;
+        _mapLocationRequestPending = true;
         _mapRequestVersion++;
         if (MapOpen)
         {
@@ -162,7 +162,7 @@ public partial class SessionWindow : Window
         {
             var connectionVersion = _mapConnectionVersion;
             var requestVersion = _mapRequestVersion;
-            var requesting = _mapRequestLocation;
+            var requesting = _mapLocationRequestPending;
             var allowed = _session.IsConnected && MapOpen && !_mapStopping && _maravillaDetected && _mapProtocol.Atlas is not null;
             if (allowed != _mapProtocol.Enabled)
             {
@@ -180,12 +180,12 @@ public partial class SessionWindow : Window
             if (connectionVersion != _mapConnectionVersion) return;
             if (!sent)
             {
-                _mapLocationRequested = _mapRequestLocation = false;
+                _mapLocationRequested = _mapLocationRequestPending = false;
                 _mapPane?.SetNotice("Map location was not requested because the session is no longer connected.");
                 return;
             }
             _mapLocationRequested = true;
-            if (requestVersion == _mapRequestVersion) _mapRequestLocation = false;
+            if (requestVersion == _mapRequestVersion) _mapLocationRequestPending = false;
         }
     }
 
@@ -197,7 +197,7 @@ public partial class SessionWindow : Window
         if (flushedMap.Length > 0 && !_sessionClosing) Append(flushedMap, false);
         _mapConnectionVersion++;
         _mapRequestVersion++;
-        _mapRoomReady = _mapLocationRequested = _mapRequestLocation = false;
+        _mapRoomReady = _mapLocationRequested = _mapLocationRequestPending = false;
         _mapStopping = false;
         _maravillaDetected = MaravillaMapProtocol.IsHost(_profile.Host);
         _mapProtocol.Reset();

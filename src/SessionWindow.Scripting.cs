@@ -79,9 +79,9 @@ public partial class SessionWindow
         }
         _customTimerRequest = request;
         _customTimerClock.Restart();
-        _customTimerTick.Tick -= CustomTimerTick;
-        _customTimerTick.Tick += CustomTimerTick;
-        _customTimerTick.Start();
+        _customTimer.Tick -= CustomTimerTick;
+        _customTimer.Tick += CustomTimerTick;
+        _customTimer.Start();
         UpdateCustomTimer();
         _floating["timer"].Show();
         Append($"[Legend] Timer started for {request.Seconds:0.###} seconds{(string.IsNullOrWhiteSpace(request.Name) ? "" : ": " + request.Name)}{(request.Loop ? " (repeating)" : "")}.\n");
@@ -107,7 +107,7 @@ public partial class SessionWindow
     private void StopCustomTimer(bool announce = true)
     {
         bool wasActive = _customTimerRequest is not null;
-        _customTimerTick.Stop();
+        _customTimer.Stop();
         _customTimerClock.Reset();
         _customTimerRequest = null;
         if (_floating.TryGetValue("timer", out var panel)) panel.Close();

@@ -28,7 +28,7 @@ public partial class SessionWindow : Window
     int _lastSearchStart = -1;
     readonly PbrMessageRouter _pbrRouter = new();
 
-    readonly DispatcherTimer _customTimerTick = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(100) };
+    readonly DispatcherTimer _customTimer = new(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(100) };
     readonly Stopwatch _customTimerClock = new();
     readonly VitalsTracker _vitals = new();
     readonly WargaleTracker _wargale = new();

@@ -45,7 +45,7 @@ internal sealed class WargaleTracker
     private const int ExpandedMapCellLimit = 1024;
     private const int MessageLimit = 300;
     private List<WargaleCell> _pendingCells;
-    private List<WargaleWaypoint> _pendingMarks;
+    private List<WargaleWaypoint> _pendingWaypoints;
     private List<WargaleMapFeature> _pendingFeatures;
     private HashSet<(int, int)> _pendingFeatureKeys;
     private int _page;
@@ -101,26 +101,26 @@ internal sealed class WargaleTracker
         if (!Number(data, "page", out var page) || page < 0 || (Text(data, "map", 64) ?? "surface") != MapKey ||
             page > 0 && (_pendingCells is null || page != _page + 1 || snapshot != _mapSnapshot) ||
             !data.TryGetProperty("cells", out var rows) || rows.ValueKind != JsonValueKind.Array || rows.GetArrayLength() > 32 ||
-            !Marks(data, out var marks) || !ReadFeatures(data, out var features) || page > 0 && features.Any(f => _pendingFeatureKeys.Contains((f.X, f.Y)))) return false;
+            !ReadWaypoints(data, out var waypoints) || !ReadFeatures(data, out var features) || page > 0 && features.Any(f => _pendingFeatureKeys.Contains((f.X, f.Y)))) return false;
         var cells = new List<WargaleCell>();
         foreach (var row in rows.EnumerateArray())
         {
             // "unexplored" marks water cells.
             IReadOnlyList<WargaleResource> resources = null;
             if (row.ValueKind != JsonValueKind.Object || !Number(row, "x", out var x) || !Number(row, "y", out var y) || Text(row, "name", 80) is not { Length: > 0 } name ||
-                (Text(row, "biome", 40) ?? Text(row, "cartographicClimate", 40)) is not { } biome || row.TryGetProperty("resources", out var deposits) && !Deposits(deposits, out resources)) return false;
+                (Text(row, "biome", 40) ?? Text(row, "cartographicClimate", 40)) is not { } biome || row.TryGetProperty("resources", out var resourcesJson) && !ReadResources(resourcesJson, out resources)) return false;
             cells.Add(new(x, y, name, biome, Flag(row, "unexplored"), HasSurroundings && Storage.Count > 0 && x == MapX && y == MapY, resources, Flag(row, "canScout"), !row.TryGetProperty("scouted", out _) || Flag(row, "scouted")));
         }
         if (cells.Count > 0 && (page == 0 ? 0 : _pendingCells.Count) + cells.Count > (data.TryGetProperty("extra", out _) ? ExpandedMapCellLimit : StandardMapCellLimit)) return false;
-        if (page == 0) { _pendingCells = new(); _pendingMarks = new(); _pendingFeatures = new(); _pendingFeatureKeys = new(); _mapSnapshot = snapshot; }
-        _page = page; _pendingCells.AddRange(cells); _pendingMarks.AddRange(marks); _pendingFeatures.AddRange(features); _pendingFeatureKeys.UnionWith(features.Select(f => (f.X, f.Y)));
+        if (page == 0) { _pendingCells = new(); _pendingWaypoints = new(); _pendingFeatures = new(); _pendingFeatureKeys = new(); _mapSnapshot = snapshot; }
+        _page = page; _pendingCells.AddRange(cells); _pendingWaypoints.AddRange(waypoints); _pendingFeatures.AddRange(features); _pendingFeatureKeys.UnionWith(features.Select(f => (f.X, f.Y)));
         if (!Flag(data, "complete") || page == 0 && !Flag(data, "reset")) return true;
         var fresh = _pendingCells.Select(c => (c.X, c.Y)).ToHashSet();
-        Cells = [.. Cells.Where(c => !fresh.Contains((c.X, c.Y))), .. _pendingCells]; Waypoints = _pendingMarks; Features = _pendingFeatures;
-        _pendingCells = null; _pendingMarks = null; _pendingFeatures = null; _pendingFeatureKeys = null; _page = 0;
+        Cells = [.. Cells.Where(c => !fresh.Contains((c.X, c.Y))), .. _pendingCells]; Waypoints = _pendingWaypoints; Features = _pendingFeatures;
+        _pendingCells = null; _pendingWaypoints = null; _pendingFeatures = null; _pendingFeatureKeys = null; _page = 0;
         return true;
     }
-    private static bool Marks(JsonElement data, out List<WargaleWaypoint> result)
+    private static bool ReadWaypoints(JsonElement data, out List<WargaleWaypoint> result)
     {
         result = new(); if (!data.TryGetProperty("waypoints", out var items) && !data.TryGetProperty("pois", out items)) return true;
         if (items.ValueKind != JsonValueKind.Array || items.GetArrayLength() > 32) return false;
@@ -146,7 +146,7 @@ internal sealed class WargaleTracker
             storage.Add(new(id, name, used, capacity, usedLabel, capacityLabel));
         }
         IReadOnlyList<WargaleResource> resources = null; WargaleWeather weather = null;
-        if (page == 0 && (!data.TryGetProperty("resources", out var deposits) || !Deposits(deposits, out resources) || !Sky(data, out weather))) return false;
+        if (page == 0 && (!data.TryGetProperty("resources", out var resourcesJson) || !ReadResources(resourcesJson, out resources) || !ReadWeather(data, out weather))) return false;
         if (page == 0) { _pendingStorage = new(); _pendingResources = resources; _pendingWeather = weather; _surroundingsSnapshot = snapshot; }
         _surroundingsPage = page; _pendingStorage.AddRange(storage);
         if (!Flag(data, "complete")) return true;
@@ -155,11 +155,11 @@ internal sealed class WargaleTracker
         _pendingStorage = null; _pendingResources = null; _pendingWeather = null; _surroundingsPage = 0;
         return true;
     }
-    private static bool Sky(JsonElement data, out WargaleWeather weather)
+    private static bool ReadWeather(JsonElement data, out WargaleWeather weather)
     {
-        weather = null; if (!data.TryGetProperty("weather", out var sky)) return true;
-        if (sky.ValueKind != JsonValueKind.Object) return false;
-        weather = new(Text(sky, "precipitation") ?? "", Text(sky, "climate", 40) ?? "", Text(sky, "temperature", 40) ?? "", Text(sky, "season", 40) ?? "", Text(sky, "time", 40) ?? "", 0, "", "", Text(sky, "warning", 1024) ?? "");
+        weather = null; if (!data.TryGetProperty("weather", out var weatherJson)) return true;
+        if (weatherJson.ValueKind != JsonValueKind.Object) return false;
+        weather = new(Text(weatherJson, "precipitation") ?? "", Text(weatherJson, "climate", 40) ?? "", Text(weatherJson, "temperature", 40) ?? "", Text(weatherJson, "season", 40) ?? "", Text(weatherJson, "time", 40) ?? "", 0, "", "", Text(weatherJson, "warning", 1024) ?? "");
         return true;
     }
     private bool Comm(JsonElement data)
@@ -194,7 +194,7 @@ internal sealed class WargaleTracker
         Character = World = null; CharacterName = WorldName = Mode = Race = Calling = Home = Focus = ""; MapX = MapY = Day = X = Y = 0; Running = false; Slowness = RecoveryWait = 0; Location = ""; MapKey = "surface"; MapName = "Overland"; RoomKind = ""; Conditions = System.Array.Empty<string>(); ClearWorld(); Changed?.Invoke();
     }
     private void ClearMap()
-    { Cells = Array.Empty<WargaleCell>(); Waypoints = Array.Empty<WargaleWaypoint>(); Features = Array.Empty<WargaleMapFeature>(); _pendingCells = null; _pendingMarks = null; _pendingFeatures = null; _pendingFeatureKeys = null; _page = 0; _mapSnapshot = ""; }
+    { Cells = Array.Empty<WargaleCell>(); Waypoints = Array.Empty<WargaleWaypoint>(); Features = Array.Empty<WargaleMapFeature>(); _pendingCells = null; _pendingWaypoints = null; _pendingFeatures = null; _pendingFeatureKeys = null; _page = 0; _mapSnapshot = ""; }
     private void ClearWorld()
     { ClearMap(); Milestones = Array.Empty<(string, bool)>(); Notes = Array.Empty<string>(); Messages.Clear(); ClearSurroundings(); }
     private void ClearSurroundings()
@@ -224,7 +224,7 @@ internal sealed class WargaleTracker
         }
         return true;
     }
-    private static bool Deposits(JsonElement data, out IReadOnlyList<WargaleResource> result)
+    private static bool ReadResources(JsonElement data, out IReadOnlyList<WargaleResource> result)
     {
         result = Array.Empty<WargaleResource>(); if (data.ValueKind != JsonValueKind.Array || data.GetArrayLength() > 32) return false;
         var build = new List<WargaleResource>(); foreach (var item in data.EnumerateArray())

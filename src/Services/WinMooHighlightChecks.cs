@@ -84,9 +84,7 @@ internal static class WinMooHighlightChecks
         var log = File.ReadAllText(logPath);
         if (!log.Contains(Plain) || log.Contains('\x1c') || log.Contains('\x1b')) return VerificationFailure.At();
 
-        var settings = CheckSettings();
-        if (settings) settings = await CheckConnection();
-        return settings;
+        return CheckSettings() && await CheckConnection();
     }
 
     private static Run FindRun(SessionWindow game, string text)
@@ -111,7 +109,7 @@ internal static class WinMooHighlightChecks
             ShowActivated = false,
             Opacity = 0
         };
-        SpecialHighlightWindow? color = null;
+        SpecialHighlightWindow? highlightWindow = null;
         try
         {
             ThemeService.Apply(data.Settings);
@@ -131,22 +129,22 @@ internal static class WinMooHighlightChecks
             {
                 data.Settings.NightMode = night;
                 ThemeService.Apply(data.Settings);
-                color = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
-                color.Show();
-                color.UpdateLayout();
-                FloatingControlChecks.Render((FrameworkElement)color.Content, night ? "special-highlighting-night" : "special-highlighting-day");
-                color.Close();
+                highlightWindow = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
+                highlightWindow.Show();
+                highlightWindow.UpdateLayout();
+                FloatingControlChecks.Render((FrameworkElement)highlightWindow.Content, night ? "special-highlighting-night" : "special-highlighting-day");
+                highlightWindow.Close();
             }
 
             data.Settings.NightMode = true;
             ThemeService.Apply(data.Settings);
-            color = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
-            color.Show();
-            var colorBox = (ComboBox)color.FindName("ColorBox");
+            highlightWindow = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
+            highlightWindow.Show();
+            var colorBox = (ComboBox)highlightWindow.FindName("ColorBox");
             colorBox.SelectedItem = colorBox.Items.Cast<SpecialHighlightWindow.ColorChoice>()
                 .Single(choice => choice.Name == "Coral");
-            ((CheckBox)color.FindName("BoldBox")).IsChecked = false;
-            ((Button)color.FindName("SaveButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            ((CheckBox)highlightWindow.FindName("BoldBox")).IsChecked = false;
+            ((Button)highlightWindow.FindName("SaveButton")).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             if (data.Settings.SpecialHighlightColor != "#FF907D"
                 || data.Settings.SpecialHighlightBold
                 || first.FontWeight != FontWeights.Normal
@@ -185,19 +183,19 @@ internal static class WinMooHighlightChecks
                 return VerificationFailure.At();
             }
 
-            color = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
-            color.Show();
-            colorBox = (ComboBox)color.FindName("ColorBox");
+            highlightWindow = new SpecialHighlightWindow(data) { ShowActivated = false, Opacity = 0 };
+            highlightWindow.Show();
+            colorBox = (ComboBox)highlightWindow.FindName("ColorBox");
             colorBox.SelectedIndex = colorBox.Items.Count - 1;
-            ((TextBox)color.FindName("CustomColorBox")).Text = "not a color";
-            if (((Button)color.FindName("SaveButton")).IsEnabled) return VerificationFailure.At();
-            color.Close();
+            ((TextBox)highlightWindow.FindName("CustomColorBox")).Text = "not a color";
+            if (((Button)highlightWindow.FindName("SaveButton")).IsEnabled) return VerificationFailure.At();
+            highlightWindow.Close();
             return data.Settings.SpecialHighlightColor == "#FF907D"
                 && !data.Settings.SpecialHighlightBold;
         }
         finally
         {
-            color?.Close();
+            highlightWindow?.Close();
             game.Close();
             ThemeService.Apply(originalSettings);
         }

@@ -15,10 +15,10 @@ internal static class WindowIconChecks
         {
             if (window.Icon is not System.Windows.Media.Imaging.BitmapFrame { Decoder.Frames: var frames } frame ||
                 !frames.Select(image => image.PixelWidth).Order().SequenceEqual(expected))
-                return VerificationFailure.At(@"C:\Users\User\Documents\ChatGPT\Legend Client\native\Legend.Native\Services\WindowIconChecks.cs", 21);
+                return VerificationFailure.At();
             var hwnd = new System.Windows.Interop.WindowInteropHelper(window).Handle;
             if (hwnd == nint.Zero || SendMessage(hwnd, 0x7f, 0, 0) == 0 || SendMessage(hwnd, 0x7f, 1, 0) == 0)
-                return VerificationFailure.At(@"C:\Users\User\Documents\ChatGPT\Legend Client\native\Legend.Native\Services\WindowIconChecks.cs", 24);
+                return VerificationFailure.At();
             checks.Add(new { Title = window.Title, Frames = expected, SmallSelected = true, BigSelected = true });
         }
         System.IO.File.WriteAllText(System.IO.Path.Combine(Environment.CurrentDirectory, "window-icon-checks.json"), JsonSerializer.Serialize(new { Passed = true, Windows = checks }, new JsonSerializerOptions { WriteIndented = true }));

@@ -36,22 +36,22 @@ internal static class WizardConnectionChecks
         var wire = "Before\r\n" + hand + "\r\n" + empty + "\r\n\u001CGSq0000002000\r\n\u001CGSQ0000002005\r\nAfter>";
         for (var split = 0; split <= wire.Length; split++)
         {
-            var split_filter = new WizardTagFilter();
-            var reassembled = split_filter.Process(wire[..split]) + split_filter.Process(wire[split..]);
+            var splitFilter = new WizardTagFilter();
+            var reassembled = splitFilter.Process(wire[..split]) + splitFilter.Process(wire[split..]);
             if (reassembled != "Before\r\nAfter>")
                 return false;
         }
 
         // Exercise every possible transport delta (including one byte at a time), not only a few
         // hand-picked boundaries.
-        var char_filter = new WizardTagFilter();
-        if (string.Concat(wire.Select(character => char_filter.Process(character.ToString()))) != "Before\r\nAfter>")
+        var charFilter = new WizardTagFilter();
+        if (string.Concat(wire.Select(character => charFilter.Process(character.ToString()))) != "Before\r\nAfter>")
             return false;
 
         // Text inside highlight tags must survive the tag filter and the colour parser.
         var parser = new AnsiParser();
-        var highlighted_filter = new WizardTagFilter();
-        var spans = parser.Parse(highlighted_filter.Process("\u001CGSMa creature\u001CGSN arrives\r\n"));
+        var highlightedFilter = new WizardTagFilter();
+        var spans = parser.Parse(highlightedFilter.Process("\u001CGSMa creature\u001CGSN arrives\r\n"));
         if (string.Concat(spans.Select(static span => span.Text)) != "a creature arrives\r\n")
             return false;
 

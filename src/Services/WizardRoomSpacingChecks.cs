@@ -57,15 +57,15 @@ internal static class WizardRoomSpacingChecks
 
     private static bool CheckOutputAndLog()
     {
-        var log_path = Path.Combine(Environment.CurrentDirectory, "dist", $"room-spacing-log-{Guid.NewGuid():N}.txt");
-        var profile = new ConnectionProfile { WizardFormat = "winmoo", AutoLog = true, LogFilePath = log_path };
+        var logPath = Path.Combine(Environment.CurrentDirectory, "dist", $"room-spacing-log-{Guid.NewGuid():N}.txt");
+        var profile = new ConnectionProfile { WizardFormat = "winmoo", AutoLog = true, LogFilePath = logPath };
         var window = new SessionWindow(profile, new AppStore()) { ShowActivated = false, Opacity = 0 };
         window.Show();
         try
         {
             var decoder = new GameTextDecoder(winMooColors: true);
-            foreach (var one_byte_packet in System.Text.Encoding.ASCII.GetBytes(Wire("\r\n")))
-                window.ReceiveGameText(decoder.Decode([one_byte_packet], flush: false));
+            foreach (var oneBytePacket in System.Text.Encoding.ASCII.GetBytes(Wire("\r\n")))
+                window.ReceiveGameText(decoder.Decode([oneBytePacket], flush: false));
 
             var output = (System.Windows.Controls.RichTextBox)window.FindName("Output");
             var displayed = string.Join("\r\n", output.Document.Blocks.OfType<Paragraph>()
@@ -78,7 +78,7 @@ internal static class WizardRoomSpacingChecks
         }
         finally { window.Close(); }
 
-        var log = File.ReadAllText(log_path);
+        var log = File.ReadAllText(logPath);
         return log.Contains(Plain, StringComparison.Ordinal) && !log.Contains('\u001C');
     }
 }

@@ -22,15 +22,15 @@ internal static class WizardVitalsFilterChecks
         if (new WizardTagFilter(winMoo: true).Process("\x1cGSV" + new string('0', 60) + "Visible") != "Visible") return VerificationFailure.At();
         var suppressed = new WizardTagFilter(winMoo: true);
         if (suppressed.Process("\x1cGSV" + new string('0', 80)) != string.Empty || suppressed.Process("Visible") != "Visible") return VerificationFailure.At();
-        var unterminated = new string('0', 20);
-        if (new WizardTagFilter(winMoo: true).Process(unterminated + "\r\n") != unterminated + "\r\n") return VerificationFailure.At();
+        var digitRun = new string('0', 20);
+        if (new WizardTagFilter(winMoo: true).Process(digitRun + "\r\n") != digitRun + "\r\n") return VerificationFailure.At();
 
         var window = new SessionWindow(new ConnectionProfile { WizardFormat = "winmoo" }, new AppStore())
         {
             ShowActivated = false,
             Opacity = 0
         };
-        var log = Path.Combine(Environment.CurrentDirectory, "dist", $"vitals-log-{Guid.NewGuid():N}.txt");
+        var logPath = Path.Combine(Environment.CurrentDirectory, "dist", $"vitals-log-{Guid.NewGuid():N}.txt");
         try
         {
             window.Show();
@@ -38,7 +38,7 @@ internal static class WizardVitalsFilterChecks
             var filter = new WizardTagFilter(winMoo: true);
             using (var logger = new SessionLogger())
             {
-                logger.Start(log, "Vitals check");
+                logger.Start(logPath, "Vitals check");
                 foreach (var value in System.Text.Encoding.ASCII.GetBytes("\x1cGSV" + new string('0', 80) + "\r\nWelcome\r\n"))
                 {
                     var decoded = decoder.Decode([value], false);
@@ -48,9 +48,9 @@ internal static class WizardVitalsFilterChecks
             }
             var output = (System.Windows.Controls.RichTextBox)window.FindName("Output")!;
             var screen = new System.Windows.Documents.TextRange(output.Document.ContentStart, output.Document.ContentEnd).Text;
-            var saved = File.ReadAllText(log);
-            return screen.Contains("Welcome") && !screen.Contains(unterminated) && !screen.Contains('\x1c') &&
-                   saved.Contains("Welcome") && !saved.Contains(unterminated);
+            var logText = File.ReadAllText(logPath);
+            return screen.Contains("Welcome") && !screen.Contains(digitRun) && !screen.Contains('\x1c') &&
+                   logText.Contains("Welcome") && !logText.Contains(digitRun);
         }
         finally { window.Close(); }
     }

@@ -1,21 +1,10 @@
 using System.Linq;
 using System.Text.Json;
 using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
 using Legend.Native.Models;
-using ModelConnectionProfile = Legend.Native.Models.ConnectionProfile;
-using WpfApplication = System.Windows.Application;
-using WpfClickEventArgs = System.Windows.RoutedEventArgs;
-using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
-using WpfControl = System.Windows.Controls;
-using WpfDependencyObject = System.Windows.DependencyObject;
-using WpfDispatcherPriority = System.Windows.Threading.DispatcherPriority;
-using WpfDrawing = System.Windows.Media.Drawing;
-using WpfDrawingBrush = System.Windows.Media.DrawingBrush;
-using WpfDrawingGroup = System.Windows.Media.DrawingGroup;
-using WpfGeometryDrawing = System.Windows.Media.GeometryDrawing;
-using WpfImageBrush = System.Windows.Media.ImageBrush;
-using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfFrameworkElement = System.Windows.FrameworkElement;
 
 namespace Legend.Native.Services;
 
@@ -25,12 +14,12 @@ internal static class WorldPresetChecks
     {
         var priorSettings = ThemeService.CurrentSettings;
 
-        bool HasArtwork(WpfDrawingBrush? brush) => Contains(brush?.Drawing);
-        bool Contains(WpfDrawing? drawing) =>
-            drawing is WpfGeometryDrawing geometry && geometry.Brush is WpfImageBrush
-                || drawing is WpfDrawingGroup group && group.Children.Any(Contains);
+        bool HasArtwork(DrawingBrush? brush) => Contains(brush?.Drawing);
+        bool Contains(Drawing? drawing) =>
+            drawing is GeometryDrawing geometry && geometry.Brush is ImageBrush
+                || drawing is DrawingGroup group && group.Children.Any(Contains);
 
-        var existing = new ModelConnectionProfile
+        var existing = new ConnectionProfile
         {
             Name = "My existing world",
             Host = "mo.rpgn.games",
@@ -48,21 +37,21 @@ internal static class WorldPresetChecks
         async Task SettleAsync()
         {
             manager.UpdateLayout();
-            await System.Windows.Threading.Dispatcher.Yield(WpfDispatcherPriority.ApplicationIdle);
+            await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
         }
 
         try
         {
             manager.Show();
             await SettleAsync();
-            WpfControl.ListBox profiles = (WpfControl.ListBox)manager.FindName("ProfilesList");
+            ListBox profiles = (ListBox)manager.FindName("ProfilesList");
             profiles.SelectedItem = existing;
 
-            var group = (WpfControl.Expander)manager.FindName("RpgnGamesExpander");
-            var groupBody = (WpfControl.StackPanel)((WpfControl.ScrollViewer)group.Content).Content;
+            var group = (Expander)manager.FindName("RpgnGamesExpander");
+            var groupBody = (StackPanel)((ScrollViewer)group.Content).Content;
             if (group.Header?.ToString() != "RPGN GAMES" || !group.IsExpanded ||
-                !groupBody.Children.Contains((WpfControl.Button)manager.FindName("MaravillaPresetButton")) ||
-                !groupBody.Children.Contains((WpfControl.Button)manager.FindName("WargalePresetButton")))
+                !groupBody.Children.Contains((Button)manager.FindName("MaravillaPresetButton")) ||
+                !groupBody.Children.Contains((Button)manager.FindName("WargalePresetButton")))
                 return VerificationFailure.At();
 
             double expandedListHeight = profiles.ActualHeight;
@@ -79,8 +68,8 @@ internal static class WorldPresetChecks
             try
             {
                 restored.Show();
-                await System.Windows.Threading.Dispatcher.Yield(WpfDispatcherPriority.ApplicationIdle);
-                if (((WpfControl.Expander)restored.FindName("RpgnGamesExpander")).IsExpanded)
+                await System.Windows.Threading.Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+                if (((Expander)restored.FindName("RpgnGamesExpander")).IsExpanded)
                     return VerificationFailure.At();
             }
             finally { restored.Close(); }
@@ -89,46 +78,46 @@ internal static class WorldPresetChecks
             await SettleAsync();
             if (!store.RpgnGamesExpanded) return VerificationFailure.At();
 
-            int windowsBeforePreset = WpfApplication.Current.Windows.Count;
-            void Click(string name) => ((WpfControl.Button)manager.FindName(name)).RaiseEvent(new WpfClickEventArgs(WpfControl.Primitives.ButtonBase.ClickEvent));
-            string? Text(string name) => ((WpfControl.TextBox)manager.FindName(name)).Text;
+            int windowsBeforePreset = Application.Current.Windows.Count;
+            void Click(string name) => ((Button)manager.FindName(name)).RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            string? Text(string name) => ((TextBox)manager.FindName(name)).Text;
             string? Look()
             {
-                var selection = ((WpfControl.ComboBox)manager.FindName("ConnectionLookBox")).SelectedItem;
-                return selection is WpfComboBoxItem item ? item.Tag?.ToString() : null;
+                var selection = ((ComboBox)manager.FindName("ConnectionLookBox")).SelectedItem;
+                return selection is ComboBoxItem item ? item.Tag?.ToString() : null;
             }
 
             Click("MaravillaPresetButton");
             await SettleAsync();
-            if (AutomationProperties.GetName((WpfDependencyObject)manager.FindName("MaravillaPresetButton")!) != "Add Maravilla Oculta connection" ||
+            if (AutomationProperties.GetName((DependencyObject)manager.FindName("MaravillaPresetButton")!) != "Add Maravilla Oculta connection" ||
                 Text("NameBox") != "Maravilla Oculta" || Text("HostBox") != "mo.rpgn.games" ||
                 Text("PortBox") != "3010" || Look() != "maravilla" ||
                 Text("CharacterBox") != "" || Text("WorldAccentBox") != "" || Text("LogPathBox") != "" ||
-                ((WpfControl.CheckBox)manager.FindName("AutoLogBox")).IsChecked == true ||
+                ((CheckBox)manager.FindName("AutoLogBox")).IsChecked == true ||
                 profiles.SelectedItem != null || store.Profiles.Count != 1 ||
-                WpfApplication.Current.Windows.Count != windowsBeforePreset ||
+                Application.Current.Windows.Count != windowsBeforePreset ||
                 JsonSerializer.Serialize(existing) != existingSnapshot)
                 return VerificationFailure.At();
 
             Click("SaveProfileButton");
             await SettleAsync();
-            if (profiles.SelectedItem is not ModelConnectionProfile saved ||
+            if (profiles.SelectedItem is not ConnectionProfile saved ||
                 store.Profiles.Count != 2 || saved.Id == existing.Id ||
                 saved.Id == WorldPresets.Maravilla().Id || !saved.HasBeachLook ||
                 !saved.RequestsWizardUpdates || !saved.UsesWinMooWizard || saved.Port != 3010)
                 return VerificationFailure.At();
 
-            ((WpfControl.TextBox)manager.FindName("NameBox")).Text = "Maravilla Oculta · evening";
-            ((WpfControl.TextBox)manager.FindName("PortBox")).Text = "3011";
+            ((TextBox)manager.FindName("NameBox")).Text = "Maravilla Oculta · evening";
+            ((TextBox)manager.FindName("PortBox")).Text = "3011";
             Click("SaveProfileButton");
             await SettleAsync();
             if (store.Profiles.Count != 2 ||
-                profiles.SelectedItem is not ModelConnectionProfile updated ||
+                profiles.SelectedItem is not ConnectionProfile updated ||
                 updated.Id != saved.Id || store.Profiles[1].Port != 3011)
                 return VerificationFailure.At();
 
-            ((WpfControl.TextBox)manager.FindName("PortBox")).Text = "3010";
-            var look = (WpfControl.ComboBox)manager.FindName("ConnectionLookBox");
+            ((TextBox)manager.FindName("PortBox")).Text = "3010";
+            var look = (ComboBox)manager.FindName("ConnectionLookBox");
             look.SelectedIndex = 0;
             Click("SaveProfileButton");
             if (store.Profiles[1].HasBeachLook) return VerificationFailure.At();
@@ -140,11 +129,11 @@ internal static class WorldPresetChecks
             if (!loaded.Profiles[1].HasBeachLook ||
                 JsonSerializer.Serialize(loaded.Profiles[0]) != existingSnapshot ||
                 loaded.HistoryFor(existing.Id).Single() != "look" ||
-                JsonSerializer.Deserialize<ModelConnectionProfile>(
+                JsonSerializer.Deserialize<ConnectionProfile>(
                     "{\"Name\":\"Older world\",\"Host\":\"mo.rpgn.games\"}")!.HasBeachLook)
                 return VerificationFailure.At();
 
-            var regular = new SessionWindow(new ModelConnectionProfile
+            var regular = new SessionWindow(new ConnectionProfile
             {
                 Name = "Ordinary world"
             }, store);
@@ -168,33 +157,33 @@ internal static class WorldPresetChecks
                 {
                     ThemeService.Apply(new LegendSettings { NightMode = night, Theme = "moonlit", TerminalTextColor = "#809090" });
                     await SettleAsync();
-                    var resource = (WpfSolidColorBrush)                        WpfApplication.Current.Resources["TerminalText"];
-                    var beachOutput = (WpfControl.RichTextBox)beach.FindName("Output");
-                    var ordinaryOutput = (WpfControl.RichTextBox)regular.FindName("Output");
-                    var header = (WpfControl.Border)regular.FindName("SessionHeader");
-                    var worldName = (WpfControl.TextBlock)beach.FindName("HeaderWorldName");
+                    var resource = (SolidColorBrush)                        Application.Current.Resources["TerminalText"];
+                    var beachOutput = (RichTextBox)beach.FindName("Output");
+                    var ordinaryOutput = (RichTextBox)regular.FindName("Output");
+                    var header = (Border)regular.FindName("SessionHeader");
+                    var worldName = (TextBlock)beach.FindName("HeaderWorldName");
                     if (!ReferenceEquals(resource, beachOutput.Foreground) ||
                         !ReferenceEquals(resource, ordinaryOutput.Foreground) ||
-                        !ReferenceEquals(header.Background, WpfApplication.Current.Resources["Panel"]) ||
-                        !((WpfSolidColorBrush)worldName.Foreground).Color.Equals(
-                            ((WpfSolidColorBrush)MaravillaAppearance.Accent(night)).Color) ||
+                        !ReferenceEquals(header.Background, Application.Current.Resources["Panel"]) ||
+                        !((SolidColorBrush)worldName.Foreground).Color.Equals(
+                            ((SolidColorBrush)MaravillaAppearance.Accent(night)).Color) ||
                         ThemeService.CurrentSettings.Theme != "moonlit" ||
-                        !HasArtwork(manager.Resources["MaravillaCardBackground"] as WpfDrawingBrush))
+                        !HasArtwork(manager.Resources["MaravillaCardBackground"] as DrawingBrush))
                         return VerificationFailure.At();
 
                     FloatingControlChecks.Render(
-                        (WpfFrameworkElement)manager.FindName("Root"),
+                        (FrameworkElement)manager.FindName("Root"),
                         "maravilla-manager-" + (night ? "night" : "day"));
                     FloatingControlChecks.Render(
-                        (WpfFrameworkElement)beach.FindName("SessionRoot"),
+                        (FrameworkElement)beach.FindName("SessionRoot"),
                         "maravilla-session-" + (night ? "night" : "day"));
                 }
 
                 ThemeService.Apply(new LegendSettings { UseTexture = false });
                 await SettleAsync();
-                if (HasArtwork(manager.Resources["MaravillaCardBackground"] as WpfDrawingBrush) ||
-                    HasArtwork(((WpfControl.DockPanel)beach.FindName("SessionRoot")).Background as
-                        WpfDrawingBrush))
+                if (HasArtwork(manager.Resources["MaravillaCardBackground"] as DrawingBrush) ||
+                    HasArtwork(((DockPanel)beach.FindName("SessionRoot")).Background as
+                        DrawingBrush))
                     return VerificationFailure.At();
 
                 ThemeService.Apply(new LegendSettings
@@ -206,9 +195,9 @@ internal static class WorldPresetChecks
                 manager.Height = 520;
                 await SettleAsync();
                 FloatingControlChecks.Render(
-                    (WpfFrameworkElement)manager.FindName("Root"),
+                    (FrameworkElement)manager.FindName("Root"),
                     "maravilla-manager-small");
-                var preset = (WpfControl.Button)manager.FindName("MaravillaPresetButton");
+                var preset = (Button)manager.FindName("MaravillaPresetButton");
                 if (preset.ActualWidth < 180 || preset.ActualHeight < 60 ||
                     profiles.ActualHeight < 80)
                 {
@@ -218,7 +207,7 @@ internal static class WorldPresetChecks
                         $"Compact manager: preset={preset.ActualWidth}x{preset.ActualHeight}; " +
                         $"list={profiles.ActualHeight}; manager={manager.ActualWidth}x" +
                         $"{manager.ActualHeight}; Wargale=" +
-                        $"{((WpfControl.Button)manager.FindName("WargalePresetButton")).ActualHeight}\n");
+                        $"{((Button)manager.FindName("WargalePresetButton")).ActualHeight}\n");
                     return VerificationFailure.At();
                 }
             }
