@@ -35,9 +35,9 @@ public sealed class AnsiParser
         void Flush()
         {
             if (text.Length == 0) return;
-            var r = _highlights.LastOrDefault();
+            var highlight = _highlights.LastOrDefault();
             spans.Add(new AnsiSpan(text.ToString(), _foreground,
-                _bold || r != WizardHighlight.Normal, r, _background));
+                _bold || highlight != WizardHighlight.Normal, highlight, _background));
             text.Clear();
         }
         var combined = _pending + input;

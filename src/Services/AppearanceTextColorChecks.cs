@@ -125,9 +125,9 @@ internal static class AppearanceTextColorChecks
             if (ColorFor("You also see a wooden block, ") != Color.FromRgb(237, 237, 237))
                 return VerificationFailure.At();
 
-            var blackPreset = (Button)dialog.FindName("HighContrastPresetButton");
-            if (!blackPreset.Content.ToString()!.Contains("High contrast")) return VerificationFailure.At();
-            blackPreset.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+            var highContrastPreset = (Button)dialog.FindName("HighContrastPresetButton");
+            if (!highContrastPreset.Content.ToString()!.Contains("High contrast")) return VerificationFailure.At();
+            highContrastPreset.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             if (TextChoice() != "White") return VerificationFailure.At();
 
             dialog.Close();
@@ -181,10 +181,10 @@ internal static class AppearanceTextColorChecks
             ThemeService.Apply(original);
         }
 
-        Run BrushFor(string text) => ((RichTextBox)game.FindName("Output")).Document.Blocks.OfType<Paragraph>()
+        Run RunFor(string text) => ((RichTextBox)game.FindName("Output")).Document.Blocks.OfType<Paragraph>()
             .SelectMany(p => p.Inlines.OfType<Run>())
             .First(run => run.Text == text);
-        Color ColorFor(string text) => ((SolidColorBrush)BrushFor(text).Foreground).Color;
+        Color ColorFor(string text) => ((SolidColorBrush)RunFor(text).Foreground).Color;
         string TextChoice() => ((ComboBoxItem)((ComboBox)dialog!.FindName("TerminalTextChoice")).SelectedItem)
             .Content!.ToString()!;
     }

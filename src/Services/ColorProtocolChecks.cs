@@ -40,14 +40,14 @@ internal static class ColorProtocolChecks
             var splitParser = new AnsiParser();
             var splitResult = splitParser.Parse(splitDecoder.Decode(wire.AsSpan(0, split)))
                 .Concat(splitParser.Parse(splitDecoder.Decode(wire.AsSpan(split), flush: true)));
-            if (!Same(splitResult).SequenceEqual(Same(spans))) return VerificationFailure.At();
+            if (!StyledCharacters(splitResult).SequenceEqual(StyledCharacters(spans))) return VerificationFailure.At();
         }
         var singleDecoder = new GameTextDecoder(true);
         var singleParser = new AnsiParser();
         var byteResult = wire
             .SelectMany(value => singleParser.Parse(singleDecoder.Decode([value])))
             .ToArray();
-        if (!Same(byteResult).SequenceEqual(Same(spans))) return VerificationFailure.At();
+        if (!StyledCharacters(byteResult).SequenceEqual(StyledCharacters(spans))) return VerificationFailure.At();
 
         if (new GameTextDecoder().Decode([], flush: true) != "") return VerificationFailure.At();
         if (new GameTextDecoder(false).Decode([143], flush: true) != "\uFFFD") return VerificationFailure.At();
@@ -59,26 +59,26 @@ internal static class ColorProtocolChecks
             { Foreground: null, Background: null }, ..])
             return VerificationFailure.At();
 
-        var unsupported = "\u001B[31;44mred on blue\u001B[39mdefault on blue\u001B[49mnormal\u001B[1mbold\u001B[22mplain\u001B[38;2;10;20;30;48;2;40;50;60mRGB\u001B[0mreset";
-        var reference = new AnsiParser().Parse(unsupported);
+        var ansiText = "\u001B[31;44mred on blue\u001B[39mdefault on blue\u001B[49mnormal\u001B[1mbold\u001B[22mplain\u001B[38;2;10;20;30;48;2;40;50;60mRGB\u001B[0mreset";
+        var reference = new AnsiParser().Parse(ansiText);
         if (reference is not [
             { Foreground: "#D76C6C", Background: "#6D9DCC" }, { Foreground: null, Background: "#6D9DCC" },
             { Background: null }, { Bold: true }, { Bold: false },
             { Foreground: "#0A141E", Background: "#28323C" }, .., { Foreground: null, Background: null }])
             return VerificationFailure.At();
         foreach (var replacementEnabled in new[] { true, false })
-            for (var split = 0; split <= unsupported.Length; split++)
+            for (var split = 0; split <= ansiText.Length; split++)
             {
                 var splitDecoder = new GameTextDecoder(replacementEnabled);
                 var splitParser = new AnsiParser();
-                var splitResult = splitParser.Parse(splitDecoder.Decode(Encoding.UTF8.GetBytes(unsupported[..split])))
-                    .Concat(splitParser.Parse(splitDecoder.Decode(Encoding.UTF8.GetBytes(unsupported[split..]), flush: true)));
-                if (!Same(splitResult).SequenceEqual(Same(reference))) return VerificationFailure.At();
+                var splitResult = splitParser.Parse(splitDecoder.Decode(Encoding.UTF8.GetBytes(ansiText[..split])))
+                    .Concat(splitParser.Parse(splitDecoder.Decode(Encoding.UTF8.GetBytes(ansiText[split..]), flush: true)));
+                if (!StyledCharacters(splitResult).SequenceEqual(StyledCharacters(reference))) return VerificationFailure.At();
             }
 
-        for (var classes = 0; classes < 8; classes++)
+        for (var color = 0; color < 8; color++)
         {
-            var mixed = new AnsiParser().Parse($"\u001B[{30 + classes};{40 + classes}mx\u001B[{90 + classes};{100 + classes}my\u001B[0mz");
+            var mixed = new AnsiParser().Parse($"\u001B[{30 + color};{40 + color}mx\u001B[{90 + color};{100 + color}my\u001B[0mz");
             if (mixed[0].Foreground == mixed[1].Foreground || mixed[2].Background != null || mixed[2].Foreground != null)
                 return VerificationFailure.At();
         }
@@ -189,16 +189,16 @@ internal static class ColorProtocolChecks
                     !colorRuns.Any(run => run.Background is SolidColorBrush b && b.Color.ToString() == "#FF" + color[1..]))
                     return VerificationFailure.At();
             if (((SolidColorBrush)System.Windows.Application.Current.Resources["TerminalText"]).Color != Color.FromRgb(192, 192, 192)) return VerificationFailure.At();
-            if (!Appearance(("This is explicit white.", Colors.White)) || !Appearance((" Back to gray.", Color.FromRgb(192, 192, 192))) ||
-                !Appearance(("ANSI normal gray", Color.FromRgb(192, 192, 192))) || !Appearance((" — ANSI bright white", Colors.White)) ||
-                !Appearance((" — default gray again", Color.FromRgb(192, 192, 192))))
+            if (!HasColor(("This is explicit white.", Colors.White)) || !HasColor((" Back to gray.", Color.FromRgb(192, 192, 192))) ||
+                !HasColor(("ANSI normal gray", Color.FromRgb(192, 192, 192))) || !HasColor((" — ANSI bright white", Colors.White)) ||
+                !HasColor((" — default gray again", Color.FromRgb(192, 192, 192))))
                 return VerificationFailure.At();
             foreach (var theme in new[] { "atlas", "ember", "verdant", "moonlit" })
             {
                 ThemeService.Apply(new LegendSettings { NightMode = true, Theme = theme });
                 game.UpdateLayout();
-                if (!Appearance(("Default text is light gray.", Color.FromRgb(192, 192, 192))) ||
-                    !Appearance(("This is explicit white.", Colors.White)) ||
+                if (!HasColor(("Default text is light gray.", Color.FromRgb(192, 192, 192))) ||
+                    !HasColor(("This is explicit white.", Colors.White)) ||
                     ((SolidColorBrush)output.Foreground).Color != Color.FromRgb(192, 192, 192) ||
                     ((SolidColorBrush)output.Document.Foreground).Color != Color.FromRgb(192, 192, 192))
                     return VerificationFailure.At();
@@ -213,9 +213,9 @@ internal static class ColorProtocolChecks
             store.Settings.TerminalTextColor = "#AACCEE";
             ThemeService.Apply(store.Settings);
             if (((SolidColorBrush)System.Windows.Application.Current.Resources["TerminalText"]).Color != Color.FromRgb(170, 204, 238)) return VerificationFailure.At();
-            return Appearance(("This is explicit white.", Colors.White)) || VerificationFailure.At();
+            return HasColor(("This is explicit white.", Colors.White)) || VerificationFailure.At();
 
-            bool Appearance((string Text, Color Color) expected)
+            bool HasColor((string Text, Color Color) expected)
             {
                 (char Ch, Run Run)[] chars = [.. runs.SelectMany(run => run.Text.Select(ch => (ch, run)))];
                 var start = new string([.. chars.Select(pair => pair.Ch)]).IndexOf(expected.Text, StringComparison.Ordinal);
@@ -230,6 +230,6 @@ internal static class ColorProtocolChecks
         }
     }
 
-    internal static IEnumerable<(char Ch, string? Foreground, string? Background, bool Bold)> Same(IEnumerable<AnsiSpan> source)
+    internal static IEnumerable<(char Ch, string? Foreground, string? Background, bool Bold)> StyledCharacters(IEnumerable<AnsiSpan> source)
         => source.SelectMany(span => span.Text.Select(ch => (ch, span.Foreground, span.Background, span.Bold)));
 }

@@ -46,7 +46,7 @@ internal static class ControlPositionChecks
                 var panel = game.FloatingControls[kind];
                 Check(panel.Bounds.Bottom <= canvas.ActualHeight + .01,
                     kind + " stays visible above notice");
-                Check(EffectiveBounds(kind) == preferred[kind],
+                Check(SavedBounds(kind) == preferred[kind],
                     kind + " preferred position survives notice");
             }
 
@@ -134,7 +134,7 @@ internal static class ControlPositionChecks
                     kind + " returns after startup expands");
             }
 
-            Rect EffectiveBounds(string kind)
+            Rect SavedBounds(string kind)
             {
                 var layout = store.WindowLayouts[$"{profile.Id}:floating:{kind}"];
                 return new Rect(layout.Left, layout.Top, layout.Width, layout.Height);

@@ -87,19 +87,19 @@ internal static class ControlSnap
         IReadOnlyList<Rect> targets, Size workspace, Size minimum,
         Func<double, double, Rect> create)
     {
-        foreach (var pair in xs.Distinct().SelectMany(x => ys.Distinct(),
+        foreach (var candidate in xs.Distinct().SelectMany(x => ys.Distinct(),
                 (x, y) => new { x, y })
-            .Select(a => new { a, score = (a.x.Snapped ? 1 : 0) + (a.y.Snapped ? 1 : 0) })
+            .Select(offsets => new { offsets, score = (offsets.x.Snapped ? 1 : 0) + (offsets.y.Snapped ? 1 : 0) })
             .Where(a => a.score > 0).OrderByDescending(a => a.score)
-            .ThenBy(a => Math.Abs(a.a.x.Value) + Math.Abs(a.a.y.Value))
-            .Select(a => create(a.a.x.Value, a.a.y.Value)))
+            .ThenBy(a => Math.Abs(a.offsets.x.Value) + Math.Abs(a.offsets.y.Value))
+            .Select(a => create(a.offsets.x.Value, a.offsets.y.Value)))
         {
-            if (pair.IsEmpty || pair.Left < 0 || pair.Top < 0 ||
-                pair.Right > workspace.Width || pair.Bottom > workspace.Height ||
-                pair.Width < minimum.Width || pair.Height < minimum.Height ||
-                targets.Any(target => Overlaps(pair, target)))
+            if (candidate.IsEmpty || candidate.Left < 0 || candidate.Top < 0 ||
+                candidate.Right > workspace.Width || candidate.Bottom > workspace.Height ||
+                candidate.Width < minimum.Width || candidate.Height < minimum.Height ||
+                targets.Any(target => Overlaps(candidate, target)))
                 continue;
-            return pair;
+            return candidate;
         }
         return raw;
     }

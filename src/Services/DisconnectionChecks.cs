@@ -35,7 +35,7 @@ internal static class DisconnectionChecks
                 await window.ConnectAsync().WaitAsync(timeout.Token);
                 return await accepted;
             }
-            async Task Render(Func<bool> predicate)
+            async Task WaitUntilRendered(Func<bool> predicate)
             {
                 while (!predicate()) await Task.Delay(10, timeout.Token);
                 await Dispatcher.Yield(DispatcherPriority.Render);
@@ -45,15 +45,14 @@ internal static class DisconnectionChecks
             manual.UpdateLayout();
             var notice = (Border)manual.FindName("DisconnectedNotice");
             var input = (TextBox)manual.FindName("CommandBox");
-            var output = (RichTextBox)manual.FindName("Output");
             if (notice.Visibility != Visibility.Collapsed) return VerificationFailure.At();
             input.Text = "unfinished command";
             using (var first = await Connect(manual))
             {
                 await first.GetStream().WriteAsync(Encoding.UTF8.GetBytes("Goodbye from the game.\r\n"), timeout.Token);
-                await Render(() => Output().Contains("Goodbye from the game."));
+                await WaitUntilRendered(() => Output().Contains("Goodbye from the game."));
                 first.Close();
-                await Render(() => notice.Visibility == Visibility.Visible);
+                await WaitUntilRendered(() => notice.Visibility == Visibility.Visible);
             }
             if (!manual.IsVisible || input.Text != "unfinished command" || Output().Split("[Legend] Disconnected from the game.").Length != 2) return VerificationFailure.At();
             foreach (var night in new[] { true, false })
@@ -71,7 +70,7 @@ internal static class DisconnectionChecks
             {
                 if (notice.Visibility != Visibility.Collapsed) return VerificationFailure.At();
                 await manual.DisconnectMapsAndSessionAsync();
-                await Render(() => notice.Visibility == Visibility.Visible);
+                await WaitUntilRendered(() => notice.Visibility == Visibility.Visible);
                 if (!manual.IsVisible || input.Text != "unfinished command" || Output().Split("[Legend] Disconnected from the game.").Length != 3) return VerificationFailure.At();
             }
 
@@ -96,14 +95,14 @@ internal static class DisconnectionChecks
                 await Dispatcher.Yield(DispatcherPriority.Render);
                 if (closed || !auto.IsVisible || ((Border)auto.FindName("DisconnectedNotice")).Visibility != Visibility.Collapsed) return VerificationFailure.At();
                 await replacement.GetStream().WriteAsync(Encoding.UTF8.GetBytes("Last line before disconnect.\r\n"), timeout.Token);
-                await Render(() => ReadLiveLog(autoProfile.LogFilePath).Contains("Last line before disconnect."));
+                await WaitUntilRendered(() => ReadLiveLog(autoProfile.LogFilePath).Contains("Last line before disconnect."));
                 auto.IsEnabled = false;
                 replacement.Close();
-                await Render(() => ((Border)auto.FindName("DisconnectedNotice")).Visibility == Visibility.Visible);
+                await WaitUntilRendered(() => ((Border)auto.FindName("DisconnectedNotice")).Visibility == Visibility.Visible);
                 await Dispatcher.Yield(DispatcherPriority.Render);
                 if (closed) return VerificationFailure.At();
                 auto.IsEnabled = true;
-                await Render(() => closed);
+                await WaitUntilRendered(() => closed);
                 if (!manual.IsVisible || !File.ReadAllText(autoProfile.LogFilePath).Contains("Legend log ended")) return VerificationFailure.At();
                 using (new FileStream(autoProfile.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.None)) { }
                 listener.Stop();

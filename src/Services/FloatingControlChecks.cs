@@ -60,10 +60,10 @@ internal static class FloatingControlChecks
         {
             if (panels.Count != 6 || panels.Any(panel => Window.GetWindow(panel) != game || panel.Title.Contains(profile.Name))) return VerificationFailure.At();
             if (game.FloatingControls.ContainsKey("left") || game.FloatingControls.ContainsKey("right") || game.FloatingControls["hands"].Title != "Hands") return VerificationFailure.At();
-            var shortDuration = game.FloatingControls["roundtime"].Bounds;
-            if (shortDuration != new Rect(40, 45, 128, 36)) return VerificationFailure.At();
+            var roundtimeBounds = game.FloatingControls["roundtime"].Bounds;
+            if (roundtimeBounds != new Rect(40, 45, 128, 36)) return VerificationFailure.At();
             var defaultHands = game.FloatingControls["hands"].Bounds;
-            if (defaultHands != new Rect(174, 45, 782, 36)) return VerificationFailure.At();
+            if (defaultHands != new Rect(174, 45, SessionWindow.DefaultHandsWidth, 36)) return VerificationFailure.At();
             if (System.Text.Json.JsonSerializer.Serialize(store.WindowLayouts[$"{profile.Id}:floating:left"]) != leftJson) return VerificationFailure.At();
             var workspace = game.PanelWorkspace;
             var output = game.FloatingControls["output"];
@@ -89,7 +89,7 @@ internal static class FloatingControlChecks
             }
             game.UpdateLayout();
             // A normal hand display stays on one row within its default width.
-            if (game.FloatingControls["hands"].Height != 36 || game.FloatingControls["hands"].Width > 782 || game.FloatingControls["roundtime"].Width > 128) return VerificationFailure.At();
+            if (game.FloatingControls["hands"].Height != 36 || game.FloatingControls["hands"].Width > SessionWindow.DefaultHandsWidth || game.FloatingControls["roundtime"].Width > 128) return VerificationFailure.At();
             foreach (var panel in new[] { game.FloatingControls["hands"], game.FloatingControls["roundtime"] })
             {
                 var header = (FrameworkElement)panel.FindName("HeaderFrame");
@@ -104,11 +104,11 @@ internal static class FloatingControlChecks
             var expected = new Rect(game.Left, game.Top, game.Width, game.Height);
             // Output spans the workspace and may overlap control cards.
             output.SetBounds(new Rect(25, 20, workspace.ActualWidth - 120, workspace.ActualHeight - 180));
-            var outputAfterWindowResize = output.Bounds;
+            var outputBounds = output.Bounds;
             output.MoveBy(15, 12);
             output.ResizeBy("bottom-right", -25, -15);
-            if (output.Bounds.X != outputAfterWindowResize.X + 15
-                || output.Bounds.Width != outputAfterWindowResize.Width - 25
+            if (output.Bounds.X != outputBounds.X + 15
+                || output.Bounds.Width != outputBounds.Width - 25
                 || new Rect(game.Left, game.Top, game.Width, game.Height) != expected) return VerificationFailure.At();
             foreach (var panel in panels)
             {
@@ -218,7 +218,7 @@ internal static class FloatingControlChecks
                 }
             }
             game.Width = 1800; game.UpdateLayout();
-            if (game.DefaultControlBounds("hands").Width != 782 || game.DefaultControlBounds("roundtime").Width != 128) return VerificationFailure.At();
+            if (game.DefaultControlBounds("hands").Width != SessionWindow.DefaultHandsWidth || game.DefaultControlBounds("roundtime").Width != 128) return VerificationFailure.At();
             game.Width = 680; game.Height = 410; game.UpdateLayout();
             if (panels.Any(panel => !Within(panel, workspace))) return VerificationFailure.At();
             // Panels stay inside the workspace when the side column opens.
@@ -315,27 +315,27 @@ internal static class FloatingControlChecks
     private static bool FullHandChecks()
     {
         const string longLeft = "123456 units of moonwood timber with a lengthy descriptive name and a second identifying phrase";
-        var leftPrimitives = WizardHand('l', "", "", longLeft[..15]);
+        var leftWizardHand = WizardHand('l', "", "", longLeft[..15]);
         var right = WizardHand('m', "a", "silver-bladed", "longsword");
-        for (var split = 0; split <= leftPrimitives.Length; split++)
+        for (var split = 0; split <= leftWizardHand.Length; split++)
         {
             var indicators = new SessionIndicators(null);
             indicators.FeedGmcp("Char.Hands", System.Text.Json.JsonSerializer.Serialize(new { left = longLeft }));
-            indicators.FeedText(leftPrimitives[..split]);
-            indicators.FeedText(leftPrimitives[split..] + right);
+            indicators.FeedText(leftWizardHand[..split]);
+            indicators.FeedText(leftWizardHand[split..] + right);
             if (indicators.LeftHand != longLeft || indicators.RightHand != "a silver-bladed longsword"
                 || SessionIndicators.HandDisplay(indicators.LeftHand) != longLeft)
                 return VerificationFailure.At();
             indicators.FeedGmcp("Char.Hands", "{\"left\":null}");
-            indicators.FeedText(leftPrimitives);
+            indicators.FeedText(leftWizardHand);
             if (indicators.LeftHand != "") return VerificationFailure.At();
-            indicators.Reset(); indicators.FeedText(leftPrimitives + right);
+            indicators.Reset(); indicators.FeedText(leftWizardHand + right);
             if (indicators.LeftHand != longLeft[..15] || indicators.RightHand != "a silver-bladed longsword")
                 return VerificationFailure.At();
         }
         var ambiguous = new SessionIndicators(null);
         ambiguous.FeedGmcp("Char.Hands", "{\"left\":42}");
-        ambiguous.FeedText(leftPrimitives);
+        ambiguous.FeedText(leftWizardHand);
         if (ambiguous.LeftHand != longLeft[..15]) return VerificationFailure.At();
         ambiguous.FeedGmcp("Char.Vitals", System.Text.Json.JsonSerializer.Serialize(new { left = longLeft }));
         ambiguous.FeedText(right);
@@ -344,14 +344,13 @@ internal static class FloatingControlChecks
 
     private static bool WizardHandChecks()
     {
-        string Hand(char code, string article, string description, string noun) => WizardHand(code, article, description, noun);
-        var left = Hand('l', "a", "silver-bladed", "longsword");
-        var right = Hand('m', "a", "", "spellbook");
-        var wear = left + right + "\x1cGSt\x1cGSA0000002000Corvalen\r\n\x1cGSQ0000002006";
-        for (var split = 0; split <= wear.Length; split++)
+        var left = WizardHand('l', "a", "silver-bladed", "longsword");
+        var right = WizardHand('m', "a", "", "spellbook");
+        var wizardText = left + right + "\x1cGSt\x1cGSA0000002000Corvalen\r\n\x1cGSQ0000002006";
+        for (var split = 0; split <= wizardText.Length; split++)
         {
             double clock = 10; var indicators = new SessionIndicators(() => clock);
-            indicators.FeedText(wear[..split]); indicators.FeedText(wear[split..]);
+            indicators.FeedText(wizardText[..split]); indicators.FeedText(wizardText[split..]);
             if (indicators.LeftHand != "a silver-bladed longsword" || indicators.RightHand != "a spellbook"
                     || indicators.Remaining != 6)
                 return VerificationFailure.At();
@@ -360,7 +359,7 @@ internal static class FloatingControlChecks
             indicators.FeedText("\x1cGSL\x1cGSM" + new string('x', 45) + "\r\n");
             if (indicators.LeftHand != "a silver-bladed longsword" || indicators.RightHand != "a spellbook")
                 return VerificationFailure.At();
-            var empty = Hand('l', "", "", "");
+            var empty = WizardHand('l', "", "", "");
             for (var index = 0; index < empty.Length; index++) indicators.FeedText(empty[index].ToString());
             var emptyLine = "Empty".PadRight(45);
             if (indicators.LeftHand != "" || indicators.RightHand != "a spellbook") return VerificationFailure.At();

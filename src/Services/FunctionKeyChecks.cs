@@ -27,8 +27,8 @@ internal static class FunctionKeyChecks
             || !FunctionKeyCommands.Split(@"say \\r").SequenceEqual(new[] { @"say \r" })
             || FunctionKeyCommands.Split(" ").Count != 0)
             return VerificationFailure.At();
-        var protect = FunctionKeyCommands.Protect(Macro);
-        if (protect.Contains("somepass") || !FunctionKeyCommands.TryRead(protect, out var restored) || restored != Macro || FunctionKeyCommands.TryRead("invalid", out _))
+        var protectedMacro = FunctionKeyCommands.Protect(Macro);
+        if (protectedMacro.Contains("somepass") || !FunctionKeyCommands.TryRead(protectedMacro, out var restored) || restored != Macro || FunctionKeyCommands.TryRead("invalid", out _))
             return VerificationFailure.At();
         var store = new AppStore();
         var profile = new ConnectionProfile { Name = "Function-key verification", WizardMode = "off" };

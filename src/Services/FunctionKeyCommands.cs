@@ -44,25 +44,25 @@ public static class FunctionKeyCommands
     {
         if (string.IsNullOrWhiteSpace(source)) return [];
         var result = new List<string>();
-        var field = new StringBuilder();
+        var command = new StringBuilder();
         for (var i = 0; i < source.Length; i++)
         {
             var c = source[i];
             if (c == '\\' && i + 1 < source.Length)
             {
-                if (source[i + 1] == '\\') { field.Append('\\'); i++; continue; }
-                if (source[i + 1] == 'r') { result.Add(field.ToString()); field.Clear(); i++; continue; }
+                if (source[i + 1] == '\\') { command.Append('\\'); i++; continue; }
+                if (source[i + 1] == 'r') { result.Add(command.ToString()); command.Clear(); i++; continue; }
             }
             if (c is '\n' or '\r')
             {
                 if (c == '\r' && i + 1 < source.Length && source[i + 1] == '\n') i++;
-                result.Add(field.ToString());
-                field.Clear();
+                result.Add(command.ToString());
+                command.Clear();
                 continue;
             }
-            field.Append(c);
+            command.Append(c);
         }
-        if (field.Length > 0) result.Add(field.ToString());
+        if (command.Length > 0) result.Add(command.ToString());
         return result;
     }
 }
