@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using Legend.Native.Models;
 using Legend.Native.Services;
 
-using MediaBrush = System.Windows.Media.Brush;
 using Clipboard = System.Windows.Clipboard;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
